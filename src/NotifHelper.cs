@@ -348,7 +348,7 @@ public class NotifHelper : MonoBehaviour
 
             if (LONGLOCK_ELEMENT_NAME)
             {
-                title = i.elementType == ElementType.Slime ? "New Slime Unlocked !!!" : "New Decoration Unlocked !!!";
+                title = i.elementType == CreateElement.ElemType.proto ? "New Slime Unlocked !!!" : "New Decoration Unlocked !!!";
                 message = i.elemName;
                 // \ud83c\udf81	🎁 gift
                 // \ud83c\udf89	🎉 party popper

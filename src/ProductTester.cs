@@ -67,6 +67,13 @@ public class ProductTester
         InitTest(ProdTestType.ShowYucky, "Yucky", 50.0f, 50.0f);
         InitTest(ProdTestType.Dummy, "Dummy", 50.0f, 50.0f);
 
+        // Retired tests keep their single variant, so the check below holds.
+        InitTest(ProdTestType.UNUSED_IncreasedCreditReward, "UCredit", 100.0f);
+        InitTest(ProdTestType.UNUSED_DriftingCamera, "UCamera", 100.0f);
+        InitTest(ProdTestType.UNUSED_StoreNewProducts, "UStore", 100.0f);
+        InitTest(ProdTestType.UNUSED_ExpressionChanging, "UExpr", 100.0f);
+        InitTest(ProdTestType.UNUSED_OxygenLifetime, "UOxygen", 100.0f);
+
         // run-time verification that everything is initialized correctly
         foreach (ProdTestType prodTest in System.Enum.GetValues(typeof(ProdTestType)))
         {

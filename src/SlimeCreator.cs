@@ -388,7 +388,7 @@ public class SlimeCreator : MonoBehaviour {
 			tran.gameObject.SetActive(false);
 		}
 		// Close buttons appear only once onboarding has passed GreenScreen.
-		bool onboarded = Slimer.Instance.GetOnboardState() > SlimerState.GreenScreen;
+		bool onboarded = Slimer.Instance.GetOnboardState() > Slimer.OnboardState.GreenScreen;
 
 		foreach(Transform closeButton in this.closeButtons) {
 			closeButton.gameObject.SetActive(onboarded);
@@ -1553,7 +1553,7 @@ public class SlimeCreator : MonoBehaviour {
 
 		// Players not yet past the GreenScreen onboarding step get a preset label, applied as if
 		// typed.
-		if(Slimer.Instance.GetOnboardState() <= SlimerState.GreenScreen) {
+		if(Slimer.Instance.GetOnboardState() <= Slimer.OnboardState.GreenScreen) {
 			string temp = "首次";
 			GameUtils.FindDeepChild(this.MainPanel, "LabelInput").GetComponent<InputField>().text = temp;
 			OnChangeLabelText(temp);
@@ -1589,7 +1589,7 @@ public class SlimeCreator : MonoBehaviour {
 		GameUtils.FindDeepChild(this.MainPanel, "CreateLabelPanel").SetActive(false);
 		GameUtils.FindDeepChild(this.MainPanel, "CreateDonePanel").SetActive(true);
 		GameUtils.FindDeepChild(this.MainPanel, "CreateDonePanel").SetActive(true);
-		if(Slimer.Instance.GetOnboardState() <= SlimerState.GreenScreen) {
+		if(Slimer.Instance.GetOnboardState() <= Slimer.OnboardState.GreenScreen) {
 			FingerPanel.Instance.Point(GameUtils.FindDeepChild(this.MainPanel, "CreateDoneButton"), 3, true);
 		}
 		// create the slime icon
@@ -1686,7 +1686,7 @@ public class SlimeCreator : MonoBehaviour {
 		this.MainPanel.GetComponent<CanvasGroup>().interactable = false;
 		// On the first run an empty panel covers the screen for three frames before the creation
 		// panel is hidden.
-		if(this.slimer.GetAppState() == SlimerState.FirstRun) {
+		if(this.slimer.GetAppState() == AppState.FirstRun) {
 			GameUtils.DeepChild(this.MainPanel, "EmptyPanel").SetActive(true);
 			this.slimer.DisableSlimeGraphics();
 			yield return null;
