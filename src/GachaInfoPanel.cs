@@ -63,13 +63,13 @@ public class GachaInfoPanel : MonoBehaviour
     public void ShowCountdown(TimeSpan countdown)
     {
         // Redraws the text only when the whole second changes, so per-frame calls do not rebuild
-        // the string. Hours drop days, so a countdown of 25h shows as 01:00:00.
+        // the string. Whole hours include days, so a countdown of 25h shows as 25:00:00.
         long totalSeconds = (long)countdown.TotalSeconds;
         if (totalSeconds != lastCountdownTotalSecond)
         {
             GachaCountdown.text = string.Format(
                 "{0:D2}:{1:D2}:{2:D2}",
-                countdown.Hours,
+                (int)countdown.TotalHours,
                 countdown.Minutes,
                 countdown.Seconds);
             lastCountdownTotalSecond = totalSeconds;

@@ -225,7 +225,7 @@ public class SlimeGallery : MonoBehaviour {
             bool isFriend, isAd;
             string creatorName, sku;
             if (SlimeUIElement.ParseName(uuidUserAndMaybeSku, out uuidyBytes, out humanName, out isFriend, out isAd, out creatorName, out sku)) {
-                if (!isFriend) {
+                if (isFriend) {
                     friendlySlimes.Add (uuidUserAndMaybeSku);
                 } else if (isAd) {
                     adSlimes.Add (uuidUserAndMaybeSku);
