@@ -225,7 +225,7 @@ public class SlimeCreator : MonoBehaviour {
 		scrollpanel.name = "Type." + type;
 		createScrolls[type] = scrollpanel;
 
-		FastScroller scroller = scrollpanel.GetComponentInChildren<FastScroller>();
+		FastScroller scroller = scrollpanel.GetComponentInChildren<FastScroller>(true);
 		scroller.Clear();
 
 		CardRowData row = null;

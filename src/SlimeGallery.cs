@@ -343,7 +343,7 @@ public class SlimeGallery : MonoBehaviour {
                     skuOn = true;
                 }
                 Debug.Log("11111111111111111111111111111111111"+ labelName);
-                    staticItem.GetComponentInChildren<Text>().text = labelName;
+                    staticItem.GetComponentInChildren<Text>(true).text = labelName;
 
 
                 if (tokens.Length > 1) {

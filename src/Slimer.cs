@@ -126,6 +126,7 @@ public class Slimer : MonoBehaviour {
 	void Awake() {
 		instance = this;
 		Ready = false;
+		if (ProductTester.Instance == null) new ProductTester();
 		IsFirstRun = !PlayerPrefs.HasKey(FIRST_RUN_TIME_KEY);
 		if (IsFirstRun) {
 			firstRunTime = DateTime.UtcNow;

@@ -34,7 +34,7 @@ namespace UnityEngine
         /// <summary>Starts a fresh engine: data folders, empty scene, time 0, PlayerPrefs read from the persistent folder.</summary>
         public static void Init(string assetsFolder, string persistentFolder)
         {
-            foreach (var g in all.ToList()) g.destroyed = true;
+            foreach (var g in all.ToList()) { g.destroyed = true; foreach (var c in g.components) c.destroyed = true; }
             all.Clear();
             pendingDestroy.Clear();
             Application.dataPath = Path.GetFullPath(assetsFolder).Replace('\\', '/').TrimEnd('/');

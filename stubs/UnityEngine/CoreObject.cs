@@ -549,6 +549,8 @@ namespace UnityEngine
 
         internal static object CopyValue(object v, Dictionary<Object, Object> map)
         {
+            // A listener aimed inside the copied tree is aimed at the copy, as Unity remaps persistent calls.
+            if (v is Delegate d && d.Target is Object dt && map.TryGetValue(dt, out var nt)) return Delegate.CreateDelegate(d.GetType(), nt, d.Method);
             if (v == null || v is string || v is Delegate || v.GetType().IsValueType && !v.GetType().IsGenericType) return v;
             if (v is Object o)
             {

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using DeadMosquito.AndroidGoodies;
+using Lean;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The user's actions, one a line (see README "Start"): frames, taps on controls (call), the finger,
+/// pause and resume, a tapped notification, and looking at the scene (show, png).
+/// </summary>
+public static class Actions {
+    static readonly CultureInfo CI = CultureInfo.InvariantCulture;
+
+    /// <summary>Runs one action; returns what it prints besides the game's log (show output, errors).</summary>
+    public static string Run(string line) {
+        List<string> t = Split(line);
+        if (t.Count == 0 || t[0].StartsWith("#")) return string.Empty;
+        try {
+            switch (t[0]) {
+                case "frames": Host.Frames(int.Parse(t[1], CI)); return string.Empty;
+                case "show": return Show(Find(t[1]).transform, 0, new StringBuilder()).ToString();
+                case "png": return Png(Find(t[1]), t[2]);
+                case "call":
+                    int dot = t[1].LastIndexOf('.');
+                    Call(t[1].Substring(0, dot), t[1].Substring(dot + 1), t.Skip(2).ToList());
+                    break;
+                case "touch": LeanTouch.HostDown(float.Parse(t[1], CI), float.Parse(t[2], CI)); break;
+                case "release": LeanTouch.HostUp(); break;
+                case "pause": Host.Pause(true); break;
+                case "resume": Host.Pause(false); break;
+                case "notification":
+                    AGNotificationManager.HostOpenedViaNotification(new Dictionary<string, string> { { "id", t[1] }, { "type", t[2] }, { "param", t[3] } });
+                    Host.Pause(false);
+                    break;
+                default: return "error: unknown action: " + line.Trim() + "\n";
+            }
+        } catch (TargetInvocationException e) {
+            // The game's own exception, as Unity logs one thrown in a control's handler.
+            Debug.LogException(e.InnerException);
+        } catch (Exception e) {
+            return "error: " + line.Trim() + ": " + e.Message + "\n";
+        }
+        Host.Frame();
+        return string.Empty;
+    }
+
+    static List<string> Split(string line) {
+        var list = new List<string>();
+        var sb = new StringBuilder();
+        bool quoted = false, any = false;
+        foreach (char c in line.Trim() + " ") {
+            if (c == '"') { quoted = !quoted; any = true; }
+            else if (c == ' ' && !quoted) { if (any) list.Add(sb.ToString()); sb.Clear(); any = false; }
+            else { sb.Append(c); any = true; }
+        }
+        return list;
+    }
+
+    /// <summary>A scene object by name, the active one first; null when none.</summary>
+    public static GameObject FindOrNull(string name) {
+        List<GameObject> all = Host.AllObjects.ToList();
+        var scene = new HashSet<GameObject>(all);
+        return all.Where(g => g.name == name && scene.Contains(g.transform.root.gameObject)).OrderBy(g => !g.activeInHierarchy).FirstOrDefault();
+    }
+
+    static GameObject Find(string name) {
+        return FindOrNull(name) ?? throw new ArgumentException("no object " + name);
+    }
+
+    /// <summary>
+    /// Calls the method of the scene's component of that type (or a static one) whose parameters
+    /// take the arguments: literals, scene object names, or slime names for a SlimeUIElement.
+    /// </summary>
+    public static object Call(string typeName, string method, IList<string> args) {
+        Type type = new[] { typeof(Slimer).Assembly, typeof(GameObject).Assembly }.SelectMany(a => a.GetTypes()).FirstOrDefault(x => x.Name == typeName)
+            ?? throw new ArgumentException("no type " + typeName);
+        foreach (MethodInfo m in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).Where(x => x.Name == method)) {
+            ParameterInfo[] ps = m.GetParameters();
+            if (args.Count > ps.Length || args.Count < ps.Count(p => !p.IsOptional)) continue;
+            object[] values = ps.Select(p => p.DefaultValue).ToArray();
+            bool ok = true;
+            for (int i = 0; i < args.Count && ok; i++) ok = Convert(args[i], ps[i].ParameterType, out values[i]);
+            if (!ok) continue;
+            object target = null;
+            if (!m.IsStatic) {
+                target = Host.AllObjects.Where(g => g.transform.parent == null).SelectMany(g => g.GetComponentsInChildren<Component>(true))
+                    .Where(type.IsInstanceOfType).OrderBy(c => !c.gameObject.activeInHierarchy).FirstOrDefault()
+                    ?? throw new ArgumentException("no " + typeName + " in the scene");
+            }
+            return m.Invoke(target, values);
+        }
+        throw new ArgumentException("no " + typeName + "." + method + " taking (" + string.Join(", ", args) + ")");
+    }
+
+    static bool Convert(string s, Type t, out object value) {
+        value = null;
+        try {
+            if (t == typeof(string)) value = s;
+            else if (t.IsEnum) value = Enum.Parse(t, s, true);
+            else if (t.IsPrimitive) value = System.Convert.ChangeType(s, t, CI);
+            else if (t == typeof(SlimeUIElement)) value = SlimeGallery.Instance.SlimeNameToElement(s);
+            else if (t == typeof(GameObject)) value = FindOrNull(s);
+            else if (typeof(Component).IsAssignableFrom(t)) value = FindOrNull(s)?.GetComponent(t);
+        } catch (FormatException) {
+        } catch (ArgumentException) {
+        }
+        return value != null;
+    }
+
+    // Names with (off) when inactive and (hidden) when faded out, texts, slider values and colours;
+    // children top to bottom.
+    static StringBuilder Show(Transform t, int depth, StringBuilder sb) {
+        sb.Append(' ', depth * 2).Append(t.name);
+        if (!t.gameObject.activeSelf) sb.Append(" (off)");
+        foreach (Component c in t.GetComponents<Component>()) {
+            if (c is Text text) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
+            else if (c is Slider slider) sb.Append(" value=").Append(slider.value.ToString("0.###", CI));
+            else if (c is CanvasGroup cg && cg.alpha == 0) sb.Append(" (hidden)");
+            else if (c is Graphic g) sb.Append(" #").Append(string.Concat(new[] { g.color.r, g.color.g, g.color.b, g.color.a }.Select(v => Mathf.RoundToInt(Mathf.Clamp01(v) * 255).ToString("X2"))));
+        }
+        sb.Append('\n');
+        foreach (Transform child in t.Cast<Transform>().OrderByDescending(c => c.localPosition.y)) Show(child, depth + 1, sb);
+        return sb;
+    }
+
+    static string Png(GameObject go, string file) {
+        Renderer r = go.GetComponent<Renderer>();
+        RawImage raw = go.GetComponent<RawImage>();
+        var tex = (r != null && r.sharedMaterial != null ? r.sharedMaterial.mainTexture : raw != null ? raw.texture : null) as Texture2D
+            ?? throw new ArgumentException(go.name + " shows no texture");
+        File.WriteAllBytes(file, tex.EncodeToPNG());
+        return "wrote " + file + "\n";
+    }
+}
