@@ -8,6 +8,7 @@ using System.Text;
 using DeadMosquito.AndroidGoodies;
 using Lean;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
@@ -32,10 +33,13 @@ public static class Actions {
                     break;
                 case "touch": LeanTouch.HostDown(float.Parse(t[1], CI), float.Parse(t[2], CI)); break;
                 case "release": LeanTouch.HostUp(); break;
+                case "drag": Drag(Find(t[1]), new Vector2(float.Parse(t[2], CI), float.Parse(t[3], CI))); break;
+                case "tap": ExecuteEvents.Execute(Find(t[1]), new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler); break;
+                case "pick": Tastybits.NativeGallery.NativeGalleryController.PickedFile = t.Count > 1 ? t[1] : null; break;
                 case "pause": Host.Pause(true); break;
                 case "resume": Host.Pause(false); break;
                 case "notification":
-                    AGNotificationManager.HostOpenedViaNotification(new Dictionary<string, string> { { "id", t[1] }, { "type", t[2] }, { "param", t[3] } });
+                    AGNotificationManager.HostOpenedViaNotification(new Dictionary<string, string> { { "id", t[1] }, { "type", t[2] }, { "param", t[3] }, { "uniqueID", Guid.NewGuid().ToString("N") } });
                     Host.Pause(false);
                     break;
                 default: return "error: unknown action: " + line.Trim() + "\n";
@@ -48,6 +52,14 @@ public static class Actions {
         }
         Host.Frame();
         return string.Empty;
+    }
+
+    // No raycaster: the drag goes to the named object's handlers, begun, moved once by the delta, ended.
+    static void Drag(GameObject go, Vector2 delta) {
+        var e = new PointerEventData(EventSystem.current) { delta = delta };
+        ExecuteEvents.Execute(go, e, ExecuteEvents.beginDragHandler);
+        ExecuteEvents.Execute(go, e, ExecuteEvents.dragHandler);
+        ExecuteEvents.Execute(go, e, ExecuteEvents.endDragHandler);
     }
 
     static List<string> Split(string line) {

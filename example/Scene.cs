@@ -173,6 +173,11 @@ public static class Scene {
         C<MeshRenderer>("Slime").sharedMaterial = mat;
         C<AudioSource>("AudioDrip").clip = Clip("drip", 0.5f);
         C<AudioSource>("AudioPour").clip = Clip("pour", 1f);
+        // Finger-paint palette: each button's colour is the paint it picks.
+        C<Image>("ColorBtnDefault").color = new Color(1f, 0.3f, 0.6f);
+        C<Image>("ColorBtnRed").color = new Color(0.9f, 0.1f, 0.1f);
+        C<Image>("ColorBtnBlue").color = new Color(0.1f, 0.3f, 0.95f);
+        C<Image>("ColorRainbow").color = Color.red;  // the hue the rainbow starts its walk at
 
         foreach (Toggle t in named["GalleryBar"].GetComponentsInChildren<Toggle>(true)) {
             Toggle toggle = t;
@@ -180,6 +185,12 @@ public static class Scene {
         }
         C<HorizontalScrollSnap>("TabScroller").OnSelectionPageChangedEvent.AddListener(page => SlimeGallery.Instance.ChangeGroup(page));
         C<ScrollRect>("TabScroller").onValueChanged.AddListener(v => SlimeGallery.Instance.OnTabScrollChange(v));
+        // The gallery's four tab pages side by side in the horizontal scroller, each a vertical list.
+        C<ScrollRect>("TabScroller").vertical = C<ScrollRect>("GridContainer").horizontal = false;
+        foreach (var (n, w) in new[] { ("TabScroller", 1080f), ("Tabs", 4320f), ("GalleryBar", 1080f), ("Highlight", 270f) }) {
+            var rt = (RectTransform)named[n].transform;
+            rt.sizeDelta = new Vector2(w, rt.sizeDelta.y);
+        }
         foreach (GameObject root in named.Values.Where(g => g.transform.parent == null)) {
             foreach (ScrollRect sr in root.GetComponentsInChildren<ScrollRect>(true)) {
                 if (sr.content == null && sr.transform.childCount > 0) sr.content = sr.transform.GetChild(0) as RectTransform;
@@ -194,6 +205,10 @@ public static class Scene {
         var notif = C<NotifHelper>("NotifHelper");
         for (int i = 0; i < 3; i++) notif.gachaNotificationPic.Add(Blank(64, Color.white));
         notif.energyNotificationPic = Blank(64, Color.white);
+        // The about button's inspector event opens the about panel.
+        var about = new UnityEngine.Events.UnityEvent();
+        about.AddListener(() => named["AboutPanel"].SetActive(true));
+        C<UnityEventCaller>("AboutButton").events.Add(about);
 
         Sprite sprite = Sprite.Create(Blank(64, Color.white), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
         Func<string, int, Color, CreateElementProto> proto = (n, cost, c) => E(new CreateElementProto { color = c }, n, cost, sprite);
@@ -222,6 +237,8 @@ public static class Scene {
         cd.canisters.Add(E(new CreateElementCanister { id = "T1" }, "Tall", 2, sprite));
         // The creator's own default deco colour button, shown first in its colour list.
         C<CreateElementButton>("CreateDecoColorButton-Default").createElement = decoColor("Pastel", 0, true, Enumerable.Repeat(Color.white, 3).ToArray());
+        // The deco colour panel's cancel button also closes the panel, back to the deco choice.
+        C<Button>("ChildColorCancelButton").onClick.AddListener(() => named["CreateChildrenColorPanel"].SetActive(false));
         foreach (var l in new IList[] { cd.ingredients, cd.protos, cd.protoColors, cd.decos, cd.decoColors, cd.canisters }) {
             foreach (object e in l) Deserialize(e, 1);
         }

@@ -246,6 +246,11 @@ public class AdManager : MonoBehaviour
         {
             this.InitAds();
         }
+        else
+        {
+            // The time away that InitAds checks for the four-hour reset counts from here.
+            GameUtils.SetPrefsDate("lastSessionTime", DateTime.UtcNow);
+        }
 
         if (networks != null)
         {

@@ -4,7 +4,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// Shown when a fun-area activity ends: a picture of the finished slime and the activity's title,
-/// faded in, held, then faded out. Starts active so Awake sets Instance, then hides itself.
+/// faded in, held, then faded out, back to the previous state. Starts active so Awake sets Instance,
+/// then hides itself.
 /// </summary>
 public class FunDonePanel : MonoBehaviour {
 
@@ -52,5 +53,7 @@ public class FunDonePanel : MonoBehaviour {
             yield return null;
         }
         gameObject.SetActive(false);
+        // The activity hid the main UI; the player goes back to where they came from.
+        Slimer.Instance.RevertToPreviousState();
     }
 }

@@ -141,10 +141,17 @@ public class GachaManager : MonoBehaviour
 
     public void BuyGahca()
     {
+        // Paid with credits; without enough, nothing is bought.
+        int price = Economics.Instance.GachaPrice;
+        if (Economics.Instance.Credits < price)
+            return;
+        Economics.Instance.AddCredits(-price, "gachaBuy", true);
         gachaCount++;
         boughtGachas++;
         PlayerPrefs.Save();
-        Slimer.AnalyticsEvent("GachaBuy", new Dictionary<string, object>{ { "price", Economics.Instance.GachaPrice } });
+        Slimer.AnalyticsEvent("GachaBuy", new Dictionary<string, object>{ { "price", price } });
+        // The "buy" source lets the first bought pack favour a proto or deco.
+        GachaOpenPanel.Instance.Show("buy");
     }
 
     public bool IsFirstGachaBuyAvailable()

@@ -30,6 +30,9 @@ public class GachaOpenPanel : MonoBehaviour
 
         PrizeCard1.DisableZoom();
         PrizeCard2.DisableZoom();
+
+        // Starts active so Instance is set for the notification path; hidden until Show.
+        gameObject.SetActive(false);
     }
 
     public void Show(string source = "")

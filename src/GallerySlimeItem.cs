@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -50,15 +49,10 @@ public class GallerySlimeItem : MonoBehaviour {
     }
 
     /// <summary>
-    /// The human name inside a user or friend slime's file name, else the name itself.
+    /// A saved user slime's label (typed at creation, or the level name of a won slime) is in its
+    /// data, since its file name holds only a uuid; a premade slime's name is its label.
     /// </summary>
     public static string DisplayName(SlimeUIElement slime) {
-        Byte[] uuidBytes;
-        string humanName, creatorName, sku;
-        bool isFriend, isAd;
-        if (SlimeUIElement.ParseName(slime.name, out uuidBytes, out humanName, out isFriend, out isAd, out creatorName, out sku) && !string.IsNullOrEmpty(humanName)) {
-            return humanName;
-        }
-        return slime.name;
+        return slime.uuid != string.Empty ? SlimeStorage.GetSlimeData(slime.name).displayLabel : slime.name;
     }
 }

@@ -160,11 +160,14 @@ public class PushItem : MonoBehaviour
         }
     }
 
+    // string.GetHashCode changes from one start to the next on .NET; the cache names must not.
+    static int UrlHash(string url) { int h = 0; foreach (char c in url) h = h * 31 + c; return h; }
+
     string SaveImageCache(string url, byte[] data)
     {
         // The file name comes only from the URL's hash, matching the path OnClick builds to detect
         // a cache hit.
-        string imgFile = imageCachePath + url.GetHashCode() + ".png";
+        string imgFile = imageCachePath + UrlHash(url) + ".png";
         File.WriteAllBytes(imgFile, data);
         return imgFile;
     }
@@ -177,7 +180,7 @@ public class PushItem : MonoBehaviour
         {
             Debug.LogError("SaveVideoCache:data length is 0");
         }
-        string videoFile = videoCachePath + url.GetHashCode() + ".mp4";
+        string videoFile = videoCachePath + UrlHash(url) + ".mp4";
         File.WriteAllBytes(videoFile, data);
         return videoFile;
     }
@@ -217,7 +220,7 @@ public class PushItem : MonoBehaviour
         iconRawImage.gameObject.SetActive(!mediaPlayer.enabled);
         if (fileType == XYXFileType.Video)
         {
-            string videoFile = videoCachePath + xyxItem.icon.GetHashCode() + ".mp4";
+            string videoFile = videoCachePath + UrlHash(xyxItem.icon) + ".mp4";
             if (File.Exists(videoFile))
             {
                 Debug.Log("PushItem OnClick : " + videoFile);
@@ -229,7 +232,7 @@ public class PushItem : MonoBehaviour
         }
         else if (fileType == XYXFileType.Image)
         {
-            string imgFile = imageCachePath + xyxItem.icon.GetHashCode() + ".png";
+            string imgFile = imageCachePath + UrlHash(xyxItem.icon) + ".png";
             if (File.Exists(imgFile))
             {
                 Debug.Log("PushItem OnClick : " + imgFile);

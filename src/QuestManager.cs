@@ -486,7 +486,7 @@ public class QuestManager : MonoBehaviour {
             Destroy(child.gameObject);
         }
 
-        Image Arrow = GameUtils.FindDeepChild(QuestOnboardPanelOverlay, "Arrow").GetComponentInChildren<Image>();
+        Image Arrow = GameUtils.FindDeepChild(QuestOnboardPanelOverlay, "Arrow").GetComponentInChildren<Image>(true); // the overlay is still inactive here
         Arrow.SetAlpha(0f);
 
         // Make sure clone images of buttons are already destroyed
@@ -1261,7 +1261,8 @@ public class QuestManager : MonoBehaviour {
             decoAnswer = userAnswers.decoAnswer2;
             decoColorAnswer = userAnswers.decoColorAnswer2;
         }
-        if (decoAnswer != "None") {
+        // A deco without materials skipped the colour panel, so it has no colour answer.
+        if (decoAnswer != "None" && decoColorAnswer != null) {
             var element = CreateData.Instance.allDecoColors[decoColorAnswer];
             // Auto colour only applies when the deco supports it and the player kept the default
             // colour.

@@ -173,6 +173,12 @@ public class SlimeCreator : MonoBehaviour {
 			DebugPanel.ShowDevAlert("SlimeCreator.DEBUG_CANISTER");
 			this.PopulateCanisterButtons();
 		}
+		// Made here, so that OnInitApp, a frame later with the templates gone, finds the proto buttons
+		// to give their timed locks.
+		this.PopulateButtons<CreateElementProto>("CreateProtoButtonBase", CreateData.Instance.protos);
+		this.PopulateButtons<CreateElementColor>("CreateProtoColorButtonBase", CreateData.Instance.protoColors);
+		this.PopulateButtons<CreateElementDeco>("CreateDecoButtonBase", CreateData.Instance.decos);
+		this.PopulateButtons<CreateElementDecoColor>("CreateDecoColorButtonBase", CreateData.Instance.decoColors);
 		this.DuplicateDecoPreviews();
 		InitExpandedSelection();
 		Debug.Log("........ SlimeCreator.Start: " + t.Total);
@@ -357,10 +363,6 @@ public class SlimeCreator : MonoBehaviour {
 		//activate ui
 		this.slimer.DisableMainUI();
 		Economics.Instance.InfoPanelShow((int)Economics.EconomicsMode >= (int)Economics.Mode.Gacha, false, false, true);
-		this.PopulateButtons<CreateElementProto>("CreateProtoButtonBase", CreateData.Instance.protos);
-		this.PopulateButtons<CreateElementColor>("CreateProtoColorButtonBase", CreateData.Instance.protoColors);
-		this.PopulateButtons<CreateElementDeco>("CreateDecoButtonBase", CreateData.Instance.decos);
-		this.PopulateButtons<CreateElementDecoColor>("CreateDecoColorButtonBase", CreateData.Instance.decoColors);
 
 		this.SetState(State.ProtoSelect);
 		this.slimer.displayLabel = string.Empty; Debug.Log("displayLabel");
@@ -887,10 +889,8 @@ public class SlimeCreator : MonoBehaviour {
 
 		NativeGalleryController.OpenGallery(
 				delegate (Texture2D tex, WWW videoWWW, ExifOrientation orientation) {
-					// Only a non-null texture from the gallery is applied.
-					if(tex != null) {
-						SetGreenscreen(tex);
-					}
+					// No texture (the picker closed without a pick) ends the creation.
+					SetGreenscreen(tex);
 					return;
 				});
 	}
@@ -1183,7 +1183,7 @@ public class SlimeCreator : MonoBehaviour {
 		CreateElement ce = button.createElement;
 		if(Economics.EconomicsMode != Economics.Mode.Gacha) {
 			if(ce.IsLockedByQuest) {
-				ShowQuestLock(ce, false);
+				ShowQuestLock(ce, ce.Type == CreateElement.ElemType.proto);
 				return false;
 			}
 			// GetUnavailableElement also opens the lock panel when it returns false.

@@ -734,6 +734,8 @@ public class Slimer : MonoBehaviour {
 			latestFinger = null;
 			if (audioSlimeStop != null && audioSlimeStop.clip != null) audioSlimeStop.Play();
 			if (audioSlimeMove != null) audioSlimeMove.Stop();
+			SlimeCreator.Instance.OnFingerUp();
+			QuestManager.Instance.OnFingerUp();
 		}
 		if (latestFinger == null) {
 			foreach (LeanFinger f in LeanTouch.Fingers) {

@@ -92,7 +92,8 @@ namespace UnityEngine
             foreach (var b in Behaviours().Where(b => b.awoken && !b.destroyed))
             {
                 var m = Method(b.GetType(), message);
-                if (m != null) m.Invoke(b, m.GetParameters().Length == 1 ? new[] { arg } : null);
+                try { if (m != null) m.Invoke(b, m.GetParameters().Length == 1 ? new[] { arg } : null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
             }
         }
 
