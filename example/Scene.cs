@@ -231,10 +231,10 @@ public static class Scene {
         cd.decos.Add(E(new CreateElementDeco { childSingleColor = true }, "Beads", 4, sprite));
         Color[] pastel = { new Color(1f, 0.8f, 0.85f), new Color(0.8f, 0.9f, 1f), new Color(0.85f, 1f, 0.8f) };
         cd.decoColors.Add(decoColor("Pastel", 0, true, pastel));
-        cd.decoColors.Add(decoColor("Neon", 2, false, new[] { Color.magenta, Color.cyan, Color.yellow }));
-        cd.decoColors.Add(decoColor("Gold", 4, false, new[] { new Color(1f, 0.84f, 0f), new Color(0.85f, 0.65f, 0.13f), new Color(1f, 0.93f, 0.55f) }));
+        cd.decoColors.Add(decoColor("Neon", 0, false, new[] { Color.magenta, Color.cyan, Color.yellow }));
+        cd.decoColors.Add(decoColor("Gold", 0, false, new[] { new Color(1f, 0.84f, 0f), new Color(0.85f, 0.65f, 0.13f), new Color(1f, 0.93f, 0.55f) }));
         cd.canisters.Add(E(new CreateElementCanister { id = "0" }, "Basic", 0, sprite));
-        cd.canisters.Add(E(new CreateElementCanister { id = "T1" }, "Tall", 2, sprite));
+        cd.canisters.Add(E(new CreateElementCanister { id = "T1" }, "Tall", 0, sprite));
         // The creator's own default deco colour button, shown first in its colour list.
         C<CreateElementButton>("CreateDecoColorButton-Default").createElement = decoColor("Pastel", 0, true, Enumerable.Repeat(Color.white, 3).ToArray());
         // The deco colour panel's cancel button also closes the panel, back to the deco choice.
