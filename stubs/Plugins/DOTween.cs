@@ -13,7 +13,7 @@ namespace DG.Tweening
     public abstract class Tween
     {
         internal object target;
-        internal float duration, delay, elapsed;
+        internal float duration, elapsed;
         internal Ease ease = Ease.OutQuad;
         internal bool independentUpdate, started, killed;
         internal TweenCallback onComplete;
@@ -39,9 +39,8 @@ namespace DG.Tweening
                 // A tween on a destroyed object is dropped, as DOTween's safe mode does.
                 if (t.target is UnityEngine.Object o && o == null) { t.killed = true; continue; }
                 t.elapsed += t.independentUpdate ? Time.unscaledDeltaTime : Time.deltaTime;
-                if (t.elapsed < t.delay) continue;
                 if (!t.started) { t.started = true; t.Begin(); }
-                float p = t.duration <= 0 ? 1 : Mathf.Clamp01((t.elapsed - t.delay) / t.duration);
+                float p = t.duration <= 0 ? 1 : Mathf.Clamp01(t.elapsed / t.duration);
                 t.Apply(Evaluate(t.ease, p));
                 if (p >= 1)
                 {
@@ -102,7 +101,7 @@ namespace DG.Tweening
             Register();
         }
 
-        // The start value is read when the tween starts (after its delay), as DOTween does.
+        // The start value is read when the tween starts, as DOTween does.
         internal override void Begin() { start = getter(); }
         internal override void Apply(float e) { setter(start + (end - start) * e); }
     }
@@ -125,6 +124,5 @@ namespace DG.Tweening
         public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
         public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween { t.independentUpdate = isIndependentUpdate; return t; }
-        public static T SetDelay<T>(this T t, float delay) where T : Tween { t.delay = delay; return t; }
     }
 }

@@ -62,7 +62,6 @@ namespace Firebase.RemoteConfig
         }
 
         /// <summary>Reads the config file; the task fails when there is none or it is not a JSON object.</summary>
-        public static Task FetchAsync() { return FetchAsync(TimeSpan.FromHours(12)); }
 
         public static Task FetchAsync(TimeSpan cacheExpiration)
         {

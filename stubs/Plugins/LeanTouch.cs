@@ -1,5 +1,5 @@
 // Stand-in for Lean Touch (namespace Lean): the fingers on the screen. There is no touch screen, so
-// the host (example program, tests) puts one finger down, moves it and lifts it with the Host*
+// the host (example program, tests) puts one finger down (again to move it) and lifts it with the Host*
 // calls; the fingers are updated at the start of each frame (Host.BeforeUpdate).
 using System;
 using System.Collections.Generic;
@@ -13,13 +13,10 @@ namespace Lean
         public float Age;
         public bool Set, LastSet, Tap;
         public Vector2 StartScreenPosition, LastScreenPosition, ScreenPosition;
-        // No UI raycasting exists in the stand-in, so a finger is never seen over the GUI.
-        public bool IsOverGui, StartedOverGui;
 
         public bool Down { get { return Set && !LastSet; } }
         public bool Up { get { return !Set && LastSet; } }
         public Vector2 DeltaScreenPosition { get { return ScreenPosition - LastScreenPosition; } }
-        public Vector2 ScreenDelta { get { return DeltaScreenPosition; } }
 
         public Vector3 GetWorldPosition(float distance, Camera camera = null)
         {
@@ -57,12 +54,6 @@ namespace Lean
         {
             hostPosition = new Vector2(x, y);
             hostSet = hostPressed = true;
-        }
-
-        /// <summary>Host only: moves the finger while it is down.</summary>
-        public static void HostMove(float x, float y)
-        {
-            hostPosition = new Vector2(x, y);
         }
 
         /// <summary>Host only: lifts the finger (seen as Up in the next frame it is down in).</summary>

@@ -11,12 +11,6 @@ namespace UnityEngine
 {
     public static class Host
     {
-        internal class Invocation
-        {
-            public string method; public float at; public float repeat;
-            public Invocation(string m, float a, float r) { method = m; at = a; repeat = r; }
-        }
-
         static readonly List<GameObject> all = new List<GameObject>();
         static readonly List<KeyValuePair<Object, float>> pendingDestroy = new List<KeyValuePair<Object, float>>();
         static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
@@ -67,12 +61,6 @@ namespace UnityEngine
             foreach (var mb in live.OfType<MonoBehaviour>())
             {
                 foreach (var co in mb.coroutines.ToList()) if (!mb.destroyed && mb.gameObject.activeInHierarchy) co.Tick();
-                foreach (var inv in mb.invokes.ToList())
-                {
-                    if (inv.at > Time.time + 1e-5f || mb.destroyed || !mb.isActiveAndEnabled && inv.repeat < 0) continue;
-                    if (inv.repeat > 0) inv.at += inv.repeat; else mb.invokes.Remove(inv);
-                    CallMessage(mb, inv.method);
-                }
             }
             foreach (var b in live) if (b.started && b.isActiveAndEnabled && !b.destroyed) CallMessage(b, "LateUpdate");
             Tweens?.Invoke();
@@ -208,7 +196,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; protected set; }
-        public float progress { get { return isDone ? 1f : 0f; } }
     }
 
     public sealed class WaitForSeconds : YieldInstruction
@@ -216,14 +203,6 @@ namespace UnityEngine
         internal float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float until;
-        public WaitForSecondsRealtime(float time) { until = Time.unscaledTime + time; }
-        public override bool keepWaiting { get { return Time.unscaledTime < until - 1e-5f; } }
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -232,23 +211,10 @@ namespace UnityEngine
         public bool MoveNext() { return keepWaiting; }
         public void Reset() { }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return !predicate(); } }
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting { get { return predicate(); } }
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
         readonly MonoBehaviour owner;
-        internal readonly IEnumerator root;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         object waiting;
         float waitUntil;
@@ -257,7 +223,7 @@ namespace UnityEngine
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            this.owner = owner; root = routine;
+            this.owner = owner;
             stack.Push(routine);
         }
 
@@ -311,15 +277,11 @@ namespace UnityEngine
         public const float FrameSeconds = 1f / 30f;
         static double t, ut;
         public static float timeScale = 1f;
-        public static float fixedDeltaTime = 0.02f;
-        public static float maximumDeltaTime = 0.3333333f;
         public static int frameCount { get; private set; }
         public static float time { get { return (float)t; } }
         public static float unscaledTime { get { return (float)ut; } }
         public static float realtimeSinceStartup { get { return (float)ut; } }
-        public static float timeSinceLevelLoad { get { return (float)t; } }
         public static float deltaTime { get { return FrameSeconds * timeScale; } }
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static float unscaledDeltaTime { get { return FrameSeconds; } }
         internal static void Reset() { t = 0; ut = 0; frameCount = 0; timeScale = 1f; }
         internal static void Advance() { t += FrameSeconds * timeScale; ut += FrameSeconds; frameCount++; }

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.Json;
 
 namespace UnityEngine
@@ -51,24 +50,7 @@ namespace UnityEngine
             Updated?.Invoke();
         }
 
-        static bool Number(string key, out double d)
-        {
-            d = 0;
-            return Values.TryGetValue(key, out var v) && (v.ValueKind == JsonValueKind.Number ? v.TryGetDouble(out d)
-                : v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d));
-        }
 
-        public static bool HasKey(string key) { return Values.ContainsKey(key); }
-        public static string[] GetKeys() { return Values.Keys.ToArray(); }
-        public static int GetCount() { return Values.Count; }
-        public static string GetString(string key, string defaultValue = "")
-        {
-            if (!Values.TryGetValue(key, out var v)) return defaultValue;
-            return v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText();
-        }
-        public static int GetInt(string key, int defaultValue = 0) { return Number(key, out var d) ? (int)d : defaultValue; }
-        public static long GetLong(string key, long defaultValue = 0) { return Number(key, out var d) ? (long)d : defaultValue; }
-        public static float GetFloat(string key, float defaultValue = 0f) { return Number(key, out var d) ? (float)d : defaultValue; }
         public static bool GetBool(string key, bool defaultValue = false)
         {
             if (!Values.TryGetValue(key, out var v)) return defaultValue;

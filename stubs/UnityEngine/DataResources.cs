@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 
 namespace UnityEngine
@@ -17,10 +16,8 @@ namespace UnityEngine
         public TextAsset() : this("") { }
         public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { data = bytes; }
-        public byte[] bytes => (byte[])data.Clone();
         // A UTF-8 byte order mark is not part of the text.
         public string text => new UTF8Encoding(false).GetString(data).TrimStart('\uFEFF');
-        public long dataSize => data.LongLength;
         public override string ToString() { return text; }
     }
 
@@ -50,8 +47,6 @@ namespace UnityEngine
             if (!loaded.TryGetValue(key, out var asset) || asset == null) loaded[key] = asset = Make(file, systemTypeInstance);
             return asset;
         }
-        public static ResourceRequest LoadAsync(string path) { return new ResourceRequest(Load(path)); }
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { return new ResourceRequest(Load<T>(path)); }
 
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
@@ -62,7 +57,6 @@ namespace UnityEngine
         }
 
         public static AsyncOperation UnloadUnusedAssets() { return new ResourceRequest(null); }
-        public static void UnloadAsset(Object assetToUnload) { }
 
         static string Find(string path)
         {

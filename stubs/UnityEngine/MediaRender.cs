@@ -14,23 +14,13 @@ namespace UnityEngine
             if (!known.TryGetValue(name, out var s)) known[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) { return Material.Id(name); }
     }
 
     public class Material : Object
     {
-        // Properties by name; property ids (Shader.PropertyToID) map back to names.
-        static readonly List<string> ids = new List<string>();
-        internal static int Id(string name)
-        {
-            int i = ids.IndexOf(name);
-            if (i < 0) { ids.Add(name); i = ids.Count - 1; }
-            return i;
-        }
         readonly Dictionary<string, object> props = new Dictionary<string, object>();
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public string[] shaderKeywords { get; set; } = new string[0];
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source) { CopyPropertiesFromMaterial(source); shader = source.shader; name = source.name; }
@@ -44,37 +34,20 @@ namespace UnityEngine
 
         T Get<T>(string n, T d) { return props.TryGetValue(n, out var v) && v is T t ? t : d; }
         public bool HasProperty(string n) { return props.ContainsKey(n); }
-        public bool HasProperty(int id) { return HasProperty(ids[id]); }
         public Color GetColor(string n) { return Get(n, Color.white); }
-        public Color GetColor(int id) { return GetColor(ids[id]); }
         public void SetColor(string n, Color v) { props[n] = v; }
-        public void SetColor(int id, Color v) { SetColor(ids[id], v); }
         public float GetFloat(string n) { return Get(n, 0f); }
-        public float GetFloat(int id) { return GetFloat(ids[id]); }
         public void SetFloat(string n, float v) { props[n] = v; }
-        public void SetFloat(int id, float v) { SetFloat(ids[id], v); }
-        public int GetInt(string n) { return (int)GetFloat(n); }
-        public void SetInt(string n, int v) { SetFloat(n, v); }
-        public Vector4 GetVector(string n) { return Get(n, Vector4.zero); }
-        public Vector4 GetVector(int id) { return GetVector(ids[id]); }
-        public void SetVector(string n, Vector4 v) { props[n] = v; }
-        public void SetVector(int id, Vector4 v) { SetVector(ids[id], v); }
         public Texture GetTexture(string n) { return Get<Texture>(n, null); }
-        public Texture GetTexture(int id) { return GetTexture(ids[id]); }
         public void SetTexture(string n, Texture v) { props[n] = v; }
-        public void SetTexture(int id, Texture v) { SetTexture(ids[id], v); }
         public Vector2 GetTextureOffset(string n) { return Get(n + "_ST.offset", Vector2.zero); }
         public void SetTextureOffset(string n, Vector2 v) { props[n + "_ST.offset"] = v; }
         public Vector2 GetTextureScale(string n) { return Get(n + "_ST.scale", Vector2.one); }
         public void SetTextureScale(string n, Vector2 v) { props[n + "_ST.scale"] = v; }
-        public void EnableKeyword(string k) { if (!shaderKeywords.Contains(k)) shaderKeywords = shaderKeywords.Append(k).ToArray(); }
-        public void DisableKeyword(string k) { shaderKeywords = shaderKeywords.Where(x => x != k).ToArray(); }
-        public bool IsKeywordEnabled(string k) { return shaderKeywords.Contains(k); }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var kv in mat.props) props[kv.Key] = kv.Value;
-            shaderKeywords = (string[])mat.shaderKeywords.Clone();
             renderQueue = mat.renderQueue;
         }
     }
@@ -84,9 +57,6 @@ namespace UnityEngine
         Material[] shared = new Material[0];
         bool instanced;
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         public Material sharedMaterial
         {
@@ -142,7 +112,6 @@ namespace UnityEngine
     {
         Vector3[] verts = new Vector3[0];
         public Vector3[] vertices { get { return (Vector3[])verts.Clone(); } set { verts = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public int vertexCount => verts.Length;
         public int[] triangles { get; set; } = new int[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
@@ -153,8 +122,6 @@ namespace UnityEngine
         {
             return new Mesh { verts = vertices, triangles = (int[])triangles.Clone(), normals = (Vector3[])normals.Clone(), uv = (Vector2[])uv.Clone(), colors = (Color[])colors.Clone(), bounds = bounds };
         }
-        public void Clear() { verts = new Vector3[0]; triangles = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; bounds = new Bounds(); }
-        public void MarkDynamic() { }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = new Bounds(); return; }
@@ -176,18 +143,10 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
-
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Directional;
-        public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
     }
-
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     // A camera looking down its forward axis; the screen is Screen.width x Screen.height pixels.
     public class Camera : Behaviour
@@ -203,12 +162,6 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = Color.black;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -229,23 +182,14 @@ namespace UnityEngine
             float hh = HalfHeight(local.z);
             return new Vector3((local.x / (hh * aspect) + 1f) * 0.5f * pixelWidth, (local.y / hh + 1f) * 0.5f * pixelHeight, local.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 p) { return ScreenToWorldPoint(new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z)); }
-        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
-        public void Render() { }
     }
-
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
 
     // The phone's screen: a 1080x1920 portrait display.
     public static class Screen
     {
         public static int width => 1080;
         public static int height => 1920;
-        public static float dpi => 420f;
         public static Rect safeArea => new Rect(0, 0, width, height);
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
-        public static int sleepTimeout { get; set; }
-        public static bool fullScreen { get; set; } = true;
     }
 
     public enum GraphicsTier { Tier1, Tier2, Tier3 }
@@ -255,6 +199,5 @@ namespace UnityEngine
         public static GraphicsTier activeTier { get; set; } = GraphicsTier.Tier3;
         // Copies the source pixels, scaled, into the destination; with no destination there is no screen to draw to.
         public static void Blit(Texture source, RenderTexture dest) { if (dest != null) dest.CopyScaled(source); }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { Blit(source, dest); }
     }
 }

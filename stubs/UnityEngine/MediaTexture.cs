@@ -10,8 +10,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14, RGBAFloat = 20, ETC2_RGBA8 = 47 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7 }
 
     public class Texture : Object
     {
@@ -19,8 +17,6 @@ namespace UnityEngine
         public virtual int width { get { return w; } set { w = value; } }
         public virtual int height { get { return h; } set { h = value; } }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
         // Pixels of this texture, bottom row first; shared by Texture2D and RenderTexture.
         internal Color[] px = new Color[0];
 
@@ -45,8 +41,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
-        public int mipmapCount => 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -67,25 +61,9 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = color;
         }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * w - 0.5f, fy = v * h - 0.5f;
-            int x = (int)Math.Floor(fx), y = (int)Math.Floor(fy);
-            float tx = fx - x, ty = fy - y;
-            return Color.Lerp(Color.Lerp(GetPixel(x, y), GetPixel(x + 1, y), tx), Color.Lerp(GetPixel(x, y + 1), GetPixel(x + 1, y + 1), tx), ty);
-        }
 
         public Color[] GetPixels() { return (Color[])px.Clone(); }
-        public Color[] GetPixels(int miplevel) { return GetPixels(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public void SetPixels(Color[] colors) { SetPixels(0, 0, w, h, colors); }
-        public void SetPixels(Color[] colors, int miplevel) { SetPixels(colors); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             if (colors == null || colors.Length < blockWidth * blockHeight)
@@ -93,30 +71,11 @@ namespace UnityEngine
             for (int j = 0; j < blockHeight; j++)
                 for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
-        public Color32[] GetPixels32()
-        {
-            var r = new Color32[px.Length];
-            for (int i = 0; i < px.Length; i++) r[i] = ToColor32(px[i]);
-            return r;
-        }
-        public Color32[] GetPixels32(int miplevel) { return GetPixels32(); }
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null || colors.Length < px.Length)
-                throw new ArgumentException("Texture2D.SetPixels32: array size does not match the texture");
-            for (int i = 0; i < px.Length; i++) px[i] = new Color(colors[i].r / 255f, colors[i].g / 255f, colors[i].b / 255f, colors[i].a / 255f);
-        }
-        public void SetPixels32(Color32[] colors, int miplevel) { SetPixels32(colors); }
 
         // Uploading to the GPU: nothing to do here.
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         public bool Resize(int width, int height) { Alloc(width, height); return true; }
-        public bool Resize(int width, int height, TextureFormat textureFormat, bool hasMipMap) { format = textureFormat; return Resize(width, height); }
-        public bool Reinitialize(int width, int height) { return Resize(width, height); }
-        public bool Reinitialize(int width, int height, TextureFormat textureFormat, bool hasMipMap) { return Resize(width, height, textureFormat, hasMipMap); }
 
         // Reads from RenderTexture.active into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -179,22 +138,16 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTexture(int width, int height, int depth) { Alloc(width, height); this.depth = depth; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) { return new RenderTexture(width, height, depthBuffer); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) { return new RenderTexture(width, height, depthBuffer); }
         public static void ReleaseTemporary(RenderTexture temp) { }
-        public bool Create() { return true; }
-        public void Release() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {

@@ -63,7 +63,6 @@ namespace UnityEngine.Networking
         byte[] bytes;
         public bool isDone { get; internal set; }
         public byte[] data => bytes;
-        public string text => bytes == null ? null : Encoding.UTF8.GetString(bytes);
         internal virtual void Receive(byte[] data) { bytes = data; }
         public void Dispose() { }
     }
@@ -85,18 +84,6 @@ namespace UnityEngine.Networking
         public static Texture2D GetContent(UnityWebRequest www) { return (www.downloadHandler as DownloadHandlerTexture)?.texture; }
     }
 
-    public sealed class DownloadHandlerFile : DownloadHandler
-    {
-        readonly string path;
-        public DownloadHandlerFile(string path) { this.path = path; }
-        public bool removeFileOnAbort { get; set; }
-        internal override void Receive(byte[] data)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            File.WriteAllBytes(path, data);
-        }
-    }
-
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
@@ -106,7 +93,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
         public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST";
         Fetch fetch;
         byte[] body;
@@ -124,21 +110,13 @@ namespace UnityEngine.Networking
         public string error => isDone ? fetch.error : null;
         public bool isNetworkError => isDone && fetch.networkError;
         public bool isHttpError => isDone && !fetch.networkError && fetch.code >= 400;
-        public long responseCode => isDone ? fetch.code : -1;
-        public ulong downloadedBytes => isDone && fetch.data != null ? (ulong)fetch.data.Length : 0;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public Result result => !isDone ? Result.InProgress : isNetworkError ? Result.ConnectionError : isHttpError ? Result.ProtocolError
-            : fetch.error != null ? Result.DataProcessingError : Result.Success;
 
-        public void SetRequestHeader(string name, string value) { }
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var handler = downloadHandler;
             fetch = new Fetch(url, method, body, timeout, f => { if (handler != null) { handler.Receive(f.data); handler.isDone = true; } });
             return new UnityWebRequestAsyncOperation(this);
         }
-        public UnityWebRequestAsyncOperation Send() { return SendWebRequest(); }
-        public void Abort() { }
         public void Dispose() { }
     }
 }
@@ -158,7 +136,6 @@ namespace UnityEngine
         public string url { get; }
         public bool isDone => fetch.isDone;
         public override bool keepWaiting => !isDone;
-        public float progress => isDone ? 1f : 0f;
         public string error => isDone ? fetch.error : null;
         public byte[] bytes => isDone && fetch.data != null ? fetch.data : new byte[0];
         public int bytesDownloaded => bytes.Length;
@@ -172,7 +149,6 @@ namespace UnityEngine
                 return isDone && t.LoadImage(bytes) ? t : null;
             }
         }
-        public void LoadImageIntoTexture(Texture2D texture) { if (isDone) texture.LoadImage(bytes); }
         public void Dispose() { }
     }
 }

@@ -11,7 +11,7 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler
+    public class ScrollRect : UIBehaviour, IBeginDragHandler, IEndDragHandler, IDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -21,10 +21,6 @@ namespace UnityEngine.UI
         public bool horizontal = true;
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
-        public float elasticity = 0.1f;
-        public bool inertia = true;
-        public float decelerationRate = 0.135f;
-        public float scrollSensitivity = 1f;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
         public Vector2 velocity;
 
@@ -78,7 +74,6 @@ namespace UnityEngine.UI
         }
 
         public float horizontalNormalizedPosition { get { return GetAxis(0); } set { SetAxis(0, value); } }
-        public float verticalNormalizedPosition { get { return GetAxis(1); } set { SetAxis(1, value); } }
 
         public void StopMovement() { velocity = Vector2.zero; }
 
@@ -109,8 +104,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) { velocity = Vector2.zero; }
-
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
             if (!IsActive()) return;
@@ -124,15 +117,5 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnEndDrag(PointerEventData eventData) { m_Dragging = false; }
-
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!IsActive()) return;
-            Vector2 d = data.scrollDelta * scrollSensitivity;
-            // Wheel up shows content higher up; a horizontal-only list takes the wheel on its axis.
-            d.y = -d.y;
-            if (!vertical && horizontal && Mathf.Abs(d.y) > Mathf.Abs(d.x)) d = new Vector2(d.y, 0f);
-            MoveBy(d);
-        }
     }
 }

@@ -56,9 +56,6 @@ namespace UnityEngine.UI.Extensions
         }
 
         public void ChangeScreen(int screenIndex) { GoToScreen(screenIndex); }
-        public void ChangePage(int page) { GoToScreen(page); }
-        public void NextScreen() { GoToScreen(CurrentPage + 1); }
-        public void PreviousScreen() { GoToScreen(CurrentPage - 1); }
 
         public void OnBeginDrag(PointerEventData eventData) { }
         public void OnDrag(PointerEventData eventData) { }
