@@ -41,17 +41,7 @@ public class FunDonePanel : MonoBehaviour {
     }
 
     IEnumerator ShowCR() {
-        CanvasGroup cg = GetComponent<CanvasGroup>();
-        for (float t = 0; t < FADE_TIME; t += Time.deltaTime) {
-            cg.alpha = t / FADE_TIME;
-            yield return null;
-        }
-        cg.alpha = 1;
-        yield return new WaitForSeconds(SHOW_TIME);
-        for (float t = 0; t < FADE_TIME; t += Time.deltaTime) {
-            cg.alpha = 1 - t / FADE_TIME;
-            yield return null;
-        }
+        yield return GameUtils.FadeInHoldOut(GetComponent<CanvasGroup>(), FADE_TIME, SHOW_TIME);
         gameObject.SetActive(false);
         // The activity hid the main UI; the player goes back to where they came from.
         Slimer.Instance.RevertToPreviousState();

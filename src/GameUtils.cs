@@ -177,6 +177,20 @@ public static class GameUtils {
         action();
     }
 
+    /// <summary>Fades a canvas group in, holds it shown, then fades it out (the panels' pop-up).</summary>
+    public static IEnumerator FadeInHoldOut(CanvasGroup cg, float fadeTime, float holdTime) {
+        for (float t = 0; t < fadeTime; t += Time.deltaTime) {
+            cg.alpha = t / fadeTime;
+            yield return null;
+        }
+        cg.alpha = 1;
+        yield return new WaitForSeconds(holdTime);
+        for (float t = 0; t < fadeTime; t += Time.deltaTime) {
+            cg.alpha = 1 - t / fadeTime;
+            yield return null;
+        }
+    }
+
     /// <summary>
     /// Logistic S-curve of steepness k centred at c, rescaled so that x = 0 gives 0 and x = 1
     /// gives 1; x is clamped to 0..1. A centre outside 0..1 leaves only one bend of the curve.

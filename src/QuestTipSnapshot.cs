@@ -33,16 +33,7 @@ public class QuestTipSnapshot : MonoBehaviour {
         }
         QuestManager.Instance.OnPreviewPlayFinish();
 
-        for (float t = 0; t < FADE_TIME; t += Time.deltaTime) {
-            cg.alpha = t / FADE_TIME;
-            yield return null;
-        }
-        cg.alpha = 1;
-        yield return new WaitForSeconds(SHOW_TIME);
-        for (float t = 0; t < FADE_TIME; t += Time.deltaTime) {
-            cg.alpha = 1 - t / FADE_TIME;
-            yield return null;
-        }
+        yield return GameUtils.FadeInHoldOut(cg, FADE_TIME, SHOW_TIME);
         Hide();
     }
 }
