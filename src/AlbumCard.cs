@@ -62,6 +62,8 @@ public class AlbumCard : MonoBehaviour {
     public void OnClick() {
         if (element == null) return;
         if (mode == Mode.Create) {
+            // As the maker hides its buttons, an album-locked element can't be picked in the Gacha economy.
+            if (Economics.EconomicsMode == Economics.Mode.Gacha && element.IsLockedInAlbum) return;
             switch (element.Type) {
                 case CreateElement.ElemType.proto:
                     SlimeCreator.Instance.OnCreateProto(element);

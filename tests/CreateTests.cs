@@ -165,7 +165,9 @@ public class CreateTests : EngineTest
         Assert.True(On("ExpandCreateSelectionPanel") && On("Type.proto") && !On("Type.color"));
         Run("@OnExpandSelectionHide", "frames 10");
         Assert.False(On("ExpandCreateSelectionPanel"));
-        Run("@OnExpandSelection", "frames 30", "tap Card1", "frames 3");
+        Run("@OnExpandSelection", "frames 30", "tap Card2", "frames 3");
+        Assert.True(On("ExpandCreateSelectionPanel"));
+        Run("tap Card1", "frames 3");
         Assert.False(On("ExpandCreateSelectionPanel") || On("CreateProtoPanel"));
         Assert.Equal("Classic", S.slimeName);
     }
