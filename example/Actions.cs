@@ -125,8 +125,8 @@ public static class Actions {
         return value != null;
     }
 
-    // Names with (off) when inactive and (hidden) when faded out, texts, slider values and colours;
-    // children top to bottom.
+    // Names with (off) when inactive and (hidden) when faded out, texts, slider values, colours and a
+    // renderer's texture; children top to bottom.
     static StringBuilder Show(Transform t, int depth, StringBuilder sb) {
         sb.Append(' ', depth * 2).Append(t.name);
         if (!t.gameObject.activeSelf) sb.Append(" (off)");
@@ -134,11 +134,19 @@ public static class Actions {
             if (c is Text text) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
             else if (c is Slider slider) sb.Append(" value=").Append(slider.value.ToString("0.###", CI));
             else if (c is CanvasGroup cg && cg.alpha == 0) sb.Append(" (hidden)");
-            else if (c is Graphic g) sb.Append(" #").Append(string.Concat(new[] { g.color.r, g.color.g, g.color.b, g.color.a }.Select(v => Mathf.RoundToInt(Mathf.Clamp01(v) * 255).ToString("X2"))));
+            else if (c is Graphic g) sb.Append(Hex(g.color));
+            // The slime's texture: its name and the colour at its centre tell which slime is on screen.
+            else if (c is Renderer r && r.sharedMaterial != null && r.sharedMaterial.mainTexture is Texture2D tex) {
+                sb.Append(" texture=").Append(tex.name).Append(Hex(tex.GetPixel(tex.width / 2, tex.height / 2)));
+            }
         }
         sb.Append('\n');
         foreach (Transform child in t.Cast<Transform>().OrderByDescending(c => c.localPosition.y)) Show(child, depth + 1, sb);
         return sb;
+    }
+
+    static string Hex(Color c) {
+        return " #" + string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(v => Mathf.RoundToInt(Mathf.Clamp01(v) * 255).ToString("X2")));
     }
 
     static string Png(GameObject go, string file) {
