@@ -149,7 +149,7 @@ public class GachaManager : MonoBehaviour
         gachaCount++;
         boughtGachas++;
         PlayerPrefs.Save();
-        Slimer.AnalyticsEvent("GachaBuy", new Dictionary<string, object>{ { "price", price } });
+        Slimer.AnalyticsEvent("GachaBuy", new Dictionary<string, object>{ { "price", Economics.Instance.GachaPrice } });
         // The "buy" source lets the first bought pack favour a proto or deco.
         GachaOpenPanel.Instance.Show("buy");
     }
