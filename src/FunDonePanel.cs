@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 /// <summary>
 /// Shown when a fun-area activity ends: a picture of the finished slime and the activity's title,
-/// faded in, held, then faded out, back to the previous state. Starts active so Awake sets Instance,
+/// faded in, held, then faded out, back to the screen it was started from. Starts active so Awake sets Instance,
 /// then hides itself.
 /// </summary>
 public class FunDonePanel : MonoBehaviour {
@@ -43,7 +43,7 @@ public class FunDonePanel : MonoBehaviour {
     IEnumerator ShowCR() {
         yield return GameUtils.FadeInHoldOut(GetComponent<CanvasGroup>(), FADE_TIME, SHOW_TIME);
         gameObject.SetActive(false);
-        // The activity hid the main UI; the player goes back to where they came from.
-        Slimer.Instance.RevertToPreviousState();
+        // The activity hid the main UI but set no state of its own: the player goes back to the screen of the current state.
+        Slimer.Instance.ReturnToState(Slimer.Instance.GetAppState());
     }
 }

@@ -214,8 +214,12 @@ public class Slimer : MonoBehaviour {
 
 	/// <summary>Back to the state an activity was started from, with the user's own slime.</summary>
 	public void RevertToPreviousState() {
-		AppState back = previousAppState;
-		appState = previousAppState;
+		ReturnToState(previousAppState);
+	}
+
+	/// <summary>Back to the screen of the given state, with the user's own slime; the main UI means Fun.</summary>
+	public void ReturnToState(AppState back) {
+		appState = back;
 		EnableSlimeGraphics();
 		ChangeSlime(PlayerPrefs.GetString(CURRENT_SLIME_KEY, DEFAULT_SLIME_NAME));
 		if (back == AppState.Selection) {
@@ -223,6 +227,7 @@ public class Slimer : MonoBehaviour {
 		} else if (back == AppState.FirstRun && GetOnboardState() == OnboardState.GreenScreen) {
 			OnCreateStart();
 		} else {
+			appState = AppState.Fun;
 			ShowMainUI();
 		}
 	}

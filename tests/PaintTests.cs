@@ -10,12 +10,13 @@ public class PaintTests : EngineTest
 {
     readonly List<string> exceptions = new List<string>();
 
-    // A returning player on the fun screen, painting started.
-    void Start()
+    // A returning player on the fun screen (reached through the given actions), painting started.
+    void Start(params string[] before)
     {
         PlayerPrefs.SetInt("OnboardState", 2);
         Application.logMessageReceived += (c, s, t) => { if (t == LogType.Exception) exceptions.Add(c); };
         Scene.Boot();
+        foreach (string action in before) Run(action);
         Run("call ColorizeSlime.Init");
         Run("frames 2");
     }
@@ -123,7 +124,7 @@ public class PaintTests : EngineTest
     [Fact]
     public void OnDoneShowsTheDonePanelWithThePaintedSlimeAndStopsPainting()
     {
-        Start();
+        Start("call Slimer.ShowSlimeSelection", "call SlimeGallery.OnBeforeChangeSlime \"Swamp Goo\"", "frames 30");
         Run("call ColorizeSlime.OnChangeColor ColorBtnRed");
         Touch(128, 128);
         Touch(140, 128);
@@ -147,6 +148,8 @@ public class PaintTests : EngineTest
         Assert.Equal(before, Tex().GetPixels());
         Run("frames 120");
         Assert.False(panel.activeSelf);
+        // Back on the main screen it was started from, with the player's own slime.
+        Assert.Equal((true, false, AppState.Fun, "Swamp Goo"), (Find("MainUIPanel").activeSelf, Find("SlimeSelectPanel").activeSelf, Slimer.Instance.GetAppState(), Slimer.Instance.slimeName));
         Assert.Empty(exceptions);
     }
 

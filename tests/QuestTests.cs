@@ -178,6 +178,11 @@ public class QuestTests : EngineTest
         Run(Q + "OnQuestCancelConfirm", "frames 20");
         Assert.Equal((false, AppState.Selection, true, Slimer.DEFAULT_SLIME_NAME, false),
             (Active("QuestPanel"), Slime.GetAppState(), SlimeGallery.Instance.IsGalleryActive(), Slime.slimeName, music.isPlaying));
+
+        // Started from the maker, cancel shows the main UI, and the state is the one it means.
+        Run("call Slimer.OnCreateStart", "frames 30", "call SlimeCreator.GotoQuest", "frames 120", Q + "OnPreviewPlay", "frames 60");
+        Cancel();
+        Assert.Equal((true, false, AppState.Fun), (Active("MainUIPanel"), SlimeGallery.Instance.IsGalleryActive(), Slime.GetAppState()));
         NoExceptions();
     }
 
