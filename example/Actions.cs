@@ -34,7 +34,7 @@ public static class Actions {
                 case "touch": LeanTouch.HostDown(float.Parse(t[1], CI), float.Parse(t[2], CI)); break;
                 case "release": LeanTouch.HostUp(); break;
                 case "drag": Drag(Find(t[1]), new Vector2(float.Parse(t[2], CI), float.Parse(t[3], CI))); break;
-                case "tap": ExecuteEvents.Execute(Find(t[1]), new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler); break;
+                case "tap": ExecuteEvents.Execute(FindOrNull(t[1]) ?? Shows(t[1]), new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler); break;
                 case "pick": Tastybits.NativeGallery.NativeGalleryController.PickedFile = t.Count > 1 ? t[1] : null; break;
                 case "pause": Host.Pause(true); break;
                 case "resume": Host.Pause(false); break;
@@ -85,6 +85,13 @@ public static class Actions {
         return FindOrNull(name) ?? throw new ArgumentException("no object " + name);
     }
 
+    // The nearest object that takes taps at or above a shown text (a gallery cell by its slime's name).
+    static GameObject Shows(string text) {
+        Component clickable = Host.AllObjects.Where(g => g.activeInHierarchy && g.GetComponent<Text>()?.text == text)
+            .Select(g => g.GetComponentInParent<IPointerClickHandler>() as Component).FirstOrDefault(c => c != null);
+        return clickable?.gameObject ?? throw new ArgumentException("no object or text " + text);
+    }
+
     /// <summary>
     /// Calls the method of the scene's component of that type (or a static one) whose parameters
     /// take the arguments: literals, scene object names, or slime names for a SlimeUIElement.
@@ -125,7 +132,7 @@ public static class Actions {
         return value != null;
     }
 
-    // Names with (off) when inactive and (hidden) when faded out, texts, slider values, colours and a
+    // Names with (off) when inactive and (hidden) when faded out, texts, slider values, toggles that are on, colours and a
     // renderer's texture; children top to bottom.
     static StringBuilder Show(Transform t, int depth, StringBuilder sb) {
         sb.Append(' ', depth * 2).Append(t.name);
@@ -133,6 +140,7 @@ public static class Actions {
         foreach (Component c in t.GetComponents<Component>()) {
             if (c is Text text) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
             else if (c is Slider slider) sb.Append(" value=").Append(slider.value.ToString("0.###", CI));
+            else if (c is Toggle toggle) sb.Append(toggle.isOn ? " (on)" : string.Empty);
             else if (c is CanvasGroup cg && cg.alpha == 0) sb.Append(" (hidden)");
             else if (c is Graphic g) sb.Append(Hex(g.color));
             // The slime's texture: its name and the colour at its centre tell which slime is on screen.

@@ -179,8 +179,11 @@ public static class Scene {
         C<Image>("ColorBtnBlue").color = new Color(0.1f, 0.3f, 0.95f);
         C<Image>("ColorRainbow").color = Color.red;  // the hue the rainbow starts its walk at
 
+        // The tabs are one group; the gallery opens on My Slimes.
         foreach (Toggle t in named["GalleryBar"].GetComponentsInChildren<Toggle>(true)) {
             Toggle toggle = t;
+            toggle.isOn = toggle.name == "Tab-User";
+            toggle.group = C<ToggleGroup>("GalleryBar");
             toggle.onValueChanged.AddListener(on => SlimeGallery.Instance.OnChangeSelectionTab(toggle));
         }
         C<HorizontalScrollSnap>("TabScroller").OnSelectionPageChangedEvent.AddListener(page => SlimeGallery.Instance.ChangeGroup(page));

@@ -44,8 +44,6 @@ public class GalleryTests : EngineTest
     static GallerySlimeItem Item(string name) => Host.AllObjects.Select(g => g.GetComponent<GallerySlimeItem>())
         .Single(i => i != null && i.GetComponent<CanvasGroup>().alpha == 1 && GameUtils.DeepChild<Text>(i.gameObject, "Name").text == name);
 
-    static void Tap(Component c) { c.GetComponent<Button>().onClick.Invoke(); Host.Frame(); }
-
     static string Text(GameObject panel, string child) => GameUtils.DeepChild<Text>(panel, child).text;
 
     static List<string[]> Rows<T>(Transform tab, Func<T, string> label) where T : Component => tab.GetComponentsInChildren<T>()
@@ -84,7 +82,7 @@ public class GalleryTests : EngineTest
     {
         string mine = SaveSlime("", "Bubbles");
         Boot();
-        Tap(Item("Ocean Blue"));
+        Run("tap \"Ocean Blue\"");
         Host.Frames(5);
         Assert.Equal("Ocean Blue", Slimer.Instance.slimeName);
         Assert.Equal("Ocean Blue", PlayerPrefs.GetString("CurrentSlime"));
@@ -92,7 +90,7 @@ public class GalleryTests : EngineTest
         Assert.Contains("Analytics event: ChangeSlime {slime=Ocean Blue, source=gallery}", log);
 
         Run("call Slimer.ShowSlimeSelection");
-        Tap(Item("Bubbles"));
+        Run("tap Bubbles");
         Host.Frames(5);
         Assert.Equal(mine, Slimer.Instance.slimeName);
         Assert.Equal("Bubbles", Slimer.Instance.displayLabel);
@@ -104,19 +102,20 @@ public class GalleryTests : EngineTest
     {
         Boot(credits: 100);
         GameObject available = Find("SlimeAvailablePanel"), locked = Find("SlimeLockedPanel");
-        Tap(Item("Galaxy"));
+        Run("tap Galaxy");
         Assert.True(available.activeSelf);
         Assert.Equal("60", Text(available, "PriceText"));
         Assert.Equal("Galaxy", Text(available, "Name"));
-        Tap(available.transform.Find("BuyButton"));
+        Run("tap BuyButton");
         Assert.Equal(40, Economics.Instance.Credits);
         Assert.True(Gallery.SlimeNameToElement("Galaxy").IsPurchased);
         Assert.False(available.activeSelf);
         Assert.True(Gallery.IsGalleryActive());
         Assert.False(Item("Galaxy").transform.Find("Price").gameObject.activeSelf);
 
-        Tap(Item("Unicorn Dream"));
+        Run("tap \"Unicorn Dream\"");
         Assert.True(locked.activeSelf);
+        Assert.Equal(Slimer.DEFAULT_SLIME_NAME, Slimer.Instance.slimeName);
         Assert.Equal("500", Text(locked, "PriceText"));
         Assert.Equal(0.08f, GameUtils.DeepChild<Slider>(locked, "CreditSlider").value, 3);
         // No rewarded ad fills here, so no award button.
@@ -132,7 +131,7 @@ public class GalleryTests : EngineTest
         Run("call Slimer.ShowSlimeSelection");
         Assert.Equal(40, Economics.Instance.Credits);
         Assert.True(Gallery.SlimeNameToElement("Galaxy").IsPurchased);
-        Tap(Item("Galaxy"));
+        Run("tap Galaxy");
         Host.Frames(5);
         Assert.Equal("Galaxy", Slimer.Instance.slimeName);
     }
@@ -163,21 +162,26 @@ public class GalleryTests : EngineTest
         Func<string, bool> lit = g => Find("Tab-" + g).GetComponent<Animator>().GetBool("isOn");
         Assert.True(lit("User"));
 
-        Find("Tab-Quest").GetComponent<Toggle>().OnPointerClick(null);
-        Host.Frame();
+        Func<string> on = () => string.Concat(Find("GalleryBar").GetComponentsInChildren<Toggle>().Select(t => t.isOn ? "1" : "0"));
+        Assert.Equal("1000", on());
+
+        Run("tap Tab-Quest");
         Assert.Equal(2, snap.CurrentPage);
+        Assert.Equal("0010", on());
         Assert.True(lit("Quest"));
         Assert.False(lit("User"));
 
         // Swiped back to the User tab, scrolled down, then its tab tapped.
         snap.ChangeScreen(0);
         Assert.True(lit("User"));
+        Run("tap Tab-User", "frames 10");
         ScrollRect sr = Tab("User").GetComponent<ScrollRect>();
         sr.normalizedPosition = Vector2.zero;
         Assert.Equal(0f, sr.normalizedPosition.y, 3);
-        Find("Tab-User").GetComponent<Toggle>().OnPointerClick(null);
-        Host.Frames(10);
+        // Tapped again, the active tab stays on and says so again.
+        Run("tap Tab-User", "frames 10");
         Assert.Equal(1f, sr.normalizedPosition.y, 3);
+        Assert.Equal("1000", on());
         Assert.Equal(0, snap.CurrentPage);
         NoExceptions();
     }

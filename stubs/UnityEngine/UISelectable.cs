@@ -79,7 +79,7 @@ namespace UnityEngine.UI
                 if (m_IsOn) m_Group.NotifyToggleOn(this, sendCallback);
                 else if (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff) m_IsOn = true;
             }
-            if (sendCallback && m_IsOn == value) onValueChanged.Invoke(m_IsOn);
+            if (sendCallback) onValueChanged.Invoke(m_IsOn);
         }
 
         void OnEnable() { if (m_Group != null) m_Group.RegisterToggle(this); }
