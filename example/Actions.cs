@@ -133,7 +133,7 @@ public static class Actions {
     }
 
     // Names with (off) when inactive and (hidden) when faded out, texts, slider values, toggles that are on, colours and a
-    // renderer's texture; children top to bottom.
+    // renderer's material colour and texture; children top to bottom.
     static StringBuilder Show(Transform t, int depth, StringBuilder sb) {
         sb.Append(' ', depth * 2).Append(t.name);
         if (!t.gameObject.activeSelf) sb.Append(" (off)");
@@ -143,9 +143,11 @@ public static class Actions {
             else if (c is Toggle toggle) sb.Append(toggle.isOn ? " (on)" : string.Empty);
             else if (c is CanvasGroup cg && cg.alpha == 0) sb.Append(" (hidden)");
             else if (c is Graphic g) sb.Append(Hex(g.color));
-            // The slime's texture: its name and the colour at its centre tell which slime is on screen.
-            else if (c is Renderer r && r.sharedMaterial != null && r.sharedMaterial.mainTexture is Texture2D tex) {
-                sb.Append(" texture=").Append(tex.name).Append(Hex(tex.GetPixel(tex.width / 2, tex.height / 2)));
+            // A renderer's material colour (a deco's); the slime's texture: its name and the colour at its
+            // centre tell which slime is on screen.
+            else if (c is Renderer r && r.sharedMaterial != null) {
+                sb.Append(Hex(r.sharedMaterial.color));
+                if (r.sharedMaterial.mainTexture is Texture2D tex) sb.Append(" texture=").Append(tex.name).Append(Hex(tex.GetPixel(tex.width / 2, tex.height / 2)));
             }
         }
         sb.Append('\n');

@@ -225,6 +225,15 @@ public static class Scene {
         cd.protos.Add(Recipe(proto("Classic", 0, new Color(0.9f, 0.5f, 0.7f)), "Glue", "Activator"));
         cd.protos.Add(Recipe(proto("Glitter", 2, new Color(0.6f, 0.5f, 0.9f)), "Glue", "Foam"));
         cd.protos.Add(Recipe(proto("Fluffy", 4, new Color(0.5f, 0.8f, 0.9f)), "Glue", "Foam", "Activator"));
+        // The photo proto: the maker blends a picked photo into its slime.
+        CreateElementProto photo = Recipe(proto("__greenscreen", 0, Color.white), "Glue", "Activator");
+        photo.buttonLabel = "Photo";
+        cd.protos.Add(photo);
+        // Placeholder protos: the maker's timed locks are laid out for ten proto buttons.
+        foreach (var (n, c) in new[] { ("Butter", new Color(1f, 0.9f, 0.5f)), ("Cloud", new Color(0.95f, 0.95f, 1f)), ("Jelly", new Color(0.9f, 0.4f, 0.6f)),
+            ("Crunchy", new Color(0.7f, 0.5f, 0.3f)), ("Clear", new Color(0.6f, 0.9f, 0.95f)), ("Metallic", new Color(0.6f, 0.5f, 0.8f)) }) {
+            cd.protos.Add(Recipe(proto(n, 0, c), "Glue", "Activator"));
+        }
         cd.protoColors.Add(color("None", 0, Color.white));
         cd.protoColors.Add(color("Red", 0, new Color(0.9f, 0.2f, 0.2f)));
         cd.protoColors.Add(color("Blue", 2, new Color(0.2f, 0.4f, 0.9f)));
@@ -233,13 +242,14 @@ public static class Scene {
         cd.decos.Add(E(new CreateElementDeco(), "Stars", 2, sprite));
         cd.decos.Add(E(new CreateElementDeco { childSingleColor = true }, "Beads", 4, sprite));
         Color[] pastel = { new Color(1f, 0.8f, 0.85f), new Color(0.8f, 0.9f, 1f), new Color(0.85f, 1f, 0.8f) };
-        cd.decoColors.Add(decoColor("Pastel", 0, true, pastel));
+        // The default, first: the quest panel's first button and the maker's CreateDecoColorButton-Default,
+        // into which both write the opened deco's own colours.
+        cd.decoColors.Add(decoColor("Default", 0, true, Enumerable.Repeat(Color.white, 3).ToArray()));
+        cd.decoColors.Add(decoColor("Pastel", 0, false, pastel));
         cd.decoColors.Add(decoColor("Neon", 0, false, new[] { Color.magenta, Color.cyan, Color.yellow }));
         cd.decoColors.Add(decoColor("Gold", 0, false, new[] { new Color(1f, 0.84f, 0f), new Color(0.85f, 0.65f, 0.13f), new Color(1f, 0.93f, 0.55f) }));
         cd.canisters.Add(E(new CreateElementCanister { id = "0" }, "Basic", 0, sprite));
         cd.canisters.Add(E(new CreateElementCanister { id = "T1" }, "Tall", 0, sprite));
-        // The creator's own default deco colour button, shown first in its colour list.
-        C<CreateElementButton>("CreateDecoColorButton-Default").createElement = decoColor("Pastel", 0, true, Enumerable.Repeat(Color.white, 3).ToArray());
         // The deco colour panel's cancel button also closes the panel, back to the deco choice.
         C<Button>("ChildColorCancelButton").onClick.AddListener(() => named["CreateChildrenColorPanel"].SetActive(false));
         foreach (var l in new IList[] { cd.ingredients, cd.protos, cd.protoColors, cd.decos, cd.decoColors, cd.canisters }) {

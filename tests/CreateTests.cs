@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Tastybits.NativeGallery;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -35,7 +34,7 @@ public class CreateTests : EngineTest
     static string Label(string parent, string path) => In(parent, path).GetComponent<Text>().text;
     const string Active = "{\"EconomicsMode\":\"Active\"}";
     static string Days() => Text("DaysText") + " " + Text("DaysTextSuffix");
-    static bool Badge() => In("CreateProtoButton-Classic", "NewBadge").activeSelf;
+    static bool Badge() => In("CreateProtoButton-Photo", "NewBadge").activeSelf;
 
     // One touch per ingredient: the fingers are let go after each.
     static void Stir(int touches = 3, int frames = 70)
@@ -53,7 +52,7 @@ public class CreateTests : EngineTest
         Assert.True(On("CreateProtoPanel"));
         var cd = CreateData.Instance;
         foreach (var (prefix, list) in new (string, IEnumerable<CreateElement>)[] { ("CreateProtoButton-", cd.protos), ("CreateProtoColorButton-", cd.protoColors), ("CreateDecoButton-", cd.decos), ("CreateDecoColorButton-", cd.decoColors) })
-            foreach (CreateElement e in list) Assert.Equal(!e.IsLockedInAlbum, On(prefix + e.name));
+            foreach (CreateElement e in list) Assert.Equal(!e.IsLockedInAlbum, On(prefix + e.buttonLabel));
         Assert.False(On("CreateProtoButton-Glitter"));
         Assert.False(On("CreateCloseButton"));
     }
@@ -91,6 +90,7 @@ public class CreateTests : EngineTest
         Stir(1, 320);
         Assert.Equal(8, S.transform.Cast<Transform>().Count(t => t.name == "Star"));
         Assert.Equal(Color.magenta, S.decoData[0].childMaterials[0].color);
+        Assert.Contains(Color.magenta, S.RenderSlimeIcon(256).GetPixels());
         Assert.Equal("选择装饰品 #2", Text("CreateChildrenText"));
 
         Run("@OnCreateChildren CreateDecoButton-Beads");
@@ -100,6 +100,26 @@ public class CreateTests : EngineTest
         Assert.Equal(10, S.transform.Cast<Transform>().Count(t => t.name == "Bead"));
         Assert.True(On("CreateLabelPanel"));
         Assert.DoesNotContain(logs, l => l.StartsWith("Exc"));
+    }
+
+    [Fact]
+    public void TheDefaultDecoColourKeepsTheDecosOwnColoursAndANamedOneRecoloursItsObjects()
+    {
+        Boot();
+        Proto("Classic");
+        Color[] pastel = CreateData.Instance.allDecoColors["Pastel"].colors.ToArray();
+        Run("@OnCreateColor CreateProtoColorButton-None", "frames 20", "@OnCreateChildren CreateDecoButton-Stars", "@OnChangeChildColor CreateDecoColorButton-Pastel", "@OnCreateChildColorDone");
+        Stir(1, 320);
+        Assert.Equal(pastel, S.decoData[0].childMaterials.Select(m => m.color));
+        Assert.All(S.transform.Cast<Transform>().Where(t => t.name == "Star"), t => Assert.Contains(t.GetComponent<Renderer>().sharedMaterial.color, pastel));
+        // Opened, the default button holds the stars' own colours, and kept, it leaves them so.
+        Run("@OnCreateChildren CreateDecoButton-Stars");
+        Color[] own = SlimeStorage.GetSlimeData("Stars").decos[0].childMaterials.Select(m => m.color).ToArray();
+        Assert.Equal(own, Obj("CreateDecoColorButton-Default").GetComponent<CreateElementButton>().DecoColor.colors);
+        Run("@OnCreateChildColorDone");
+        Stir(1, 320);
+        Assert.Equal(own, S.decoData[1].childMaterials.Select(m => m.color));
+        Assert.Equal(pastel, CreateData.Instance.allDecoColors["Pastel"].colors);
     }
 
     [Fact]
@@ -186,12 +206,17 @@ public class CreateTests : EngineTest
     }
 
     [Fact]
-    public void GreenScreenBlendsThePickedPhotoAndNoPhotoEndsTheCreation()
+    public void ThePhotoProtoAsksFirstThenBlendsThePickedPhotoAndNoPhotoEndsTheCreation()
     {
         Boot();
+        Proto("Photo");
+        Assert.True(On("GreenScreenOnboardPanel"));
+        Run("tap GreenScreenCancelButton", "frames 10");
+        Assert.True(!On("GreenScreenOnboardPanel") && On("CreateProtoPanel") && SlimeCreator.Instance.IsActive);
+        Proto("Photo");
         Color before = S.reusablePixels[0];
-        NativeGalleryController.PickedFile = Path.Combine(Root, "Assets", "Resources", "Textures", "blue.png");
-        Run("@OnGreenscreenLoad", "frames 3");
+        Run("pick " + Path.Combine(Root, "Assets", "Resources", "Textures", "blue.png"), "tap GreenScreenLoadButton", "frames 3");
+        Assert.False(On("GreenScreenOnboardPanel"));
         var tex = (Texture2D)S.GetComponent<Renderer>().material.mainTexture;
         Assert.Equal("__user", tex.name);
         Color want = (before + Resources.Load<Texture2D>("Textures/blue").GetPixel(0, 0)) / 2f;
@@ -199,8 +224,7 @@ public class CreateTests : EngineTest
         Assert.True(Mathf.Abs(want.r - got.r) + Mathf.Abs(want.g - got.g) + Mathf.Abs(want.b - got.b) < 0.03f);
         Assert.True(On("CreateChildrenPanel"));
 
-        NativeGalleryController.PickedFile = null;
-        Run("@OnGreenscreenLoad", "frames 10");
+        Run("pick", "@OnGreenscreenLoad", "frames 10");
         Assert.Contains(logs, l => l.Contains("CreateCancel {state=GreenSelect"));
     }
 
@@ -209,30 +233,28 @@ public class CreateTests : EngineTest
     {
         Boot(Active);
         Run("pause");
-        Assert.Equal("Fluffy|Glitter|Classic", PlayerPrefs.GetString(CreateData.LOCKED_ELEMENTS_KEY));
+        Assert.Equal("Metallic|Clear|Crunchy|Jelly|Cloud|Butter|__greenscreen|Fluffy", PlayerPrefs.GetString(CreateData.LOCKED_ELEMENTS_KEY));
         Assert.Null(CreateData.Instance.GetRecentUnlocked());
         S.firstRunTime = DateTime.UtcNow.AddMinutes(-9000);
-        Assert.Same(CreateData.Instance.allProtos["Glitter"], CreateData.Instance.GetRecentUnlocked());
+        Assert.Same(CreateData.Instance.allProtos["Clear"], CreateData.Instance.GetRecentUnlocked());
         Run("resume", "pause");
-        Assert.Equal("Fluffy", PlayerPrefs.GetString(CreateData.LOCKED_ELEMENTS_KEY));
+        Assert.Equal("Metallic", PlayerPrefs.GetString(CreateData.LOCKED_ELEMENTS_KEY));
     }
 
     [Fact]
     public void LockMinutesFollowTheButtonOrderAndLaterLocksCountDays()
     {
-        Boot(Active, () => {
-            for (int i = 0; i < 7; i++) CreateData.Instance.protos.Add(new CreateElementProto { name = "P" + i, buttonLabel = "P" + i });
-        });
+        Boot(Active);
         Assert.Equal(new[] { 60, 1440, 2880, 4320, 5760, 7200, 8640, 10080 }, SlimeCreator.Instance.UnavailableElements.Select(u => u.lockMinutes));
         Assert.Equal(0, CreateData.Instance.allProtos["Glitter"].lockMinutes);
         Assert.True(CreateData.Instance.allProtos["Fluffy"].isLongLock);
         Run("@OnCreateProto CreateProtoButton-Fluffy");
         Assert.Matches("^00:59:5\\d$", Text("ProtoNewTimer"));
-        Run("@OnCreateProto CreateProtoButton-P0");
+        Run("@OnCreateProto CreateProtoButton-Photo");
         Assert.Equal("1 day", Days());
-        Run("@OnCreateProto CreateProtoButton-P1");
+        Run("@OnCreateProto CreateProtoButton-Butter");
         Assert.Equal("2 days", Days());
-        Assert.Equal(0.25f, Obj("CreateProtoButton-P1").GetComponent<CanvasGroup>().alpha);
+        Assert.Equal(0.25f, Obj("CreateProtoButton-Butter").GetComponent<CanvasGroup>().alpha);
     }
 
     [Fact]
@@ -240,25 +262,26 @@ public class CreateTests : EngineTest
     {
         Boot(Active, () => PlayerPrefs.SetInt("NewProtoIsUsed", 1));
         Assert.Equal(1, PlayerPrefs.GetInt("NewProtoIsUsed01"));
-        Run("@OnCreateProto CreateProtoButton-Fluffy");
+        Run("@OnCreateProto CreateProtoButton-Metallic");
         Assert.Equal("7 days", Days());
         Run("@OnCreateProto CreateProtoButton-Glitter");
         Assert.True(On("QuestLockPanel") && In("QuestLockPanel", "ProtoText").activeSelf && !In("QuestLockPanel", "DecoText").activeSelf);
         Assert.Contains("level 2", Label("QuestLockPanel", "Description"));
-        Run("@OnCreateProto CreateProtoButton-Classic");
-        Assert.Matches("^119:59:5\\d$", Text("ProtoNewTimer"));
-        S.firstRunTime = DateTime.UtcNow.AddMinutes(-7200).AddSeconds(3725);
-        Run("frames 1");
+        Run("@OnCreateProto CreateProtoButton-Fluffy");
+        Assert.Matches("^00:59:5\\d$", Text("ProtoNewTimer"));
+        // Fluffy open, the photo proto is the first lock left: its countdown runs to its unlock.
+        S.firstRunTime = DateTime.UtcNow.AddMinutes(-1440).AddSeconds(3725);
+        Run("frames 1", "@OnCreateProto CreateProtoButton-Photo");
         Assert.Matches("^01:02:0[45]$", Text("ProtoNewTimer"));
         Assert.False(Badge());
-        S.firstRunTime = DateTime.UtcNow.AddMinutes(-7201);
+        S.firstRunTime = DateTime.UtcNow.AddMinutes(-1441);
         Run("frames 1");
         Assert.False(On("ElementUnavailablePanel"));
         Assert.True(Badge());
-        Run("@OnCreateProto CreateProtoButton-Classic");
-        Assert.Equal((1, 1), (PlayerPrefs.GetInt("NewProtoIsUsed7200"), PlayerPrefs.GetInt("NewElementOld.Classic")));
+        Run("@OnCreateProto CreateProtoButton-Photo");
+        Assert.Equal((1, 1), (PlayerPrefs.GetInt("NewProtoIsUsed1440"), PlayerPrefs.GetInt("NewElementOld.__greenscreen")));
         Assert.False(Badge());
-        Assert.Contains(logs, l => l.Contains("ElementUnlock {name=Classic, lockMinutes=7200"));
+        Assert.Contains(logs, l => l.Contains("ElementUnlock {name=__greenscreen, lockMinutes=1440"));
         Run("@GotoQuest", "frames 10");
         Assert.False(On("QuestLockPanel") || On("CreatePanel"));
         Assert.Contains(logs, l => l.Contains("QuestStartLevel {startFrom=DIY"));

@@ -142,14 +142,15 @@ public class GalleryTests : EngineTest
         Boot();
         Func<AlbumCard, string> card = c => c.gameObject.activeSelf ? Text(c.gameObject, "Label") + (c.transform.Find("Locked").gameObject.activeSelf ? "*" : "") : null;
         var rows = Rows(Tab("Album"), card).Select(r => r.Where(l => l != null).ToArray()).ToList();
-        Assert.Equal(new[] { new[] { "Classic", "Glitter*", "Fluffy*" }, new[] { "Stars*", "Beads*" }, new[] { "Red", "Blue*", "Green*" } }, rows);
+        Assert.Equal(new[] { new[] { "Classic", "Glitter*", "Fluffy*" }, new[] { "Photo", "Butter", "Cloud" }, new[] { "Jelly", "Crunchy", "Clear" }, new[] { "Metallic" },
+            new[] { "Stars*", "Beads*" }, new[] { "Red", "Blue*", "Green*" } }, rows);
 
         Run("call SlimeGallery.ChangeGroup Quest");
         Gallery.ScrollToAlbumCard(CreateData.Instance.allProtoColors["Green"]);
         Host.Frames(40);
         Assert.Equal((int)SlimeGallery.Group.Album, Find("TabScroller").GetComponent<HorizontalScrollSnap>().CurrentPage);
-        // Three headers of 100 and two rows of 300 above the colour row bring it to the top.
-        Assert.Equal(900f, ((RectTransform)Tab("Album").Find("SlimeGrid")).anchoredPosition.y, 1);
+        // Three headers of 100 and five rows of 300 above the colour row bring it to the top.
+        Assert.Equal(1800f, ((RectTransform)Tab("Album").Find("SlimeGrid")).anchoredPosition.y, 1);
         NoExceptions();
     }
 

@@ -124,7 +124,7 @@ public class PaintTests : EngineTest
     [Fact]
     public void OnDoneShowsTheDonePanelWithThePaintedSlimeAndStopsPainting()
     {
-        Start("call Slimer.ShowSlimeSelection", "call SlimeGallery.OnBeforeChangeSlime \"Swamp Goo\"", "frames 30");
+        Start("call Slimer.ShowSlimeSelection", "call SlimeGallery.OnBeforeChangeSlime \"Ocean Blue\"", "frames 30");
         Run("call ColorizeSlime.OnChangeColor ColorBtnRed");
         Touch(128, 128);
         Touch(140, 128);
@@ -149,7 +149,7 @@ public class PaintTests : EngineTest
         Run("frames 120");
         Assert.False(panel.activeSelf);
         // Back on the main screen it was started from, with the player's own slime.
-        Assert.Equal((true, false, AppState.Fun, "Swamp Goo"), (Find("MainUIPanel").activeSelf, Find("SlimeSelectPanel").activeSelf, Slimer.Instance.GetAppState(), Slimer.Instance.slimeName));
+        Assert.Equal((true, false, AppState.Fun, "Ocean Blue"), (Find("MainUIPanel").activeSelf, Find("SlimeSelectPanel").activeSelf, Slimer.Instance.GetAppState(), Slimer.Instance.slimeName));
         Assert.Empty(exceptions);
     }
 

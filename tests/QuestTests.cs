@@ -133,6 +133,26 @@ public class QuestTests : EngineTest
     }
 
     [Fact]
+    public void ASingleColourDecoAnswersTheDefaultAndLeavesTheNamedColoursAsTheyAre()
+    {
+        Boot(level: 2);
+        var pastel = CD.allDecoColors["Pastel"].colors.ToList();
+        Start();
+        Run(Q + "OnQuestProto QuestProtoButton-Fluffy");
+        Stir();
+        Run(Q + "OnQuestColor QuestProtoColorButton-None", "frames 20", Q + "OnQuestChildren QuestDecoButton-Beads", "frames 5");
+        Assert.True(Active("QuestChildrenColorPanel") && Active("TitleNoChoose"));
+        Run(Q + "OnQuestChildColorDone");
+        Stir();
+        Run(Q + "OnQuestChildren QuestDecoButton-Stars", "frames 5", Q + "OnChangeChildColor QuestDecoColorButton-Gold", Q + "OnQuestChildColorDone");
+        Stir();
+        Assert.Equal((S.Summary, "right", "right", "-", "right", "right"), (Quest.state, Result("ProtoResult"), Result("DecoResult"), Result("DecoColorResult"), Result("Deco2Result"), Result("DecoColor2Result")));
+        Assert.True(Active("Success"));
+        Assert.Equal(pastel, CD.allDecoColors["Pastel"].colors);
+        NoExceptions();
+    }
+
+    [Fact]
     public void ARightLevelAwardsSavesItsSlimeAndMovesOn()
     {
         Boot();

@@ -227,7 +227,7 @@ public class SmallPartsTests : EngineTest
     {
         Boot();
         Assert.Equal(new[] { "a", "b" }, new StringInList("a", "b").List);
-        Assert.Equal(new[] { "Classic", "Glitter", "Fluffy" }, new StringInList(typeof(CreateData), "GetProtoNames").List);
+        Assert.Equal(CreateData.Instance.protos.Select(p => p.name), new StringInList(typeof(CreateData), "GetProtoNames").List);
         Assert.Null(new StringInList(typeof(CreateData), "Nope").List);
         Assert.Contains("Error: NO SUCH METHOD Nope FOR CreateData", log);
     }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's engine: Resources and TextAsset. An asset is the file under
 // Application.dataPath + "/Resources/" with the given path and any extension; text files give a
-// TextAsset, images a Texture2D or Sprite, and placeholder files an AudioClip, Material or empty
-// GameObject (a prefab, outside the scene) named after the file.
+// TextAsset, images a Texture2D or Sprite, and placeholder files an AudioClip, Material or a
+// GameObject (a prefab, outside the scene, with the components its text names) named after the file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,6 +90,9 @@ namespace UnityEngine
             else if (t == typeof(GameObject))
             {
                 var go = new GameObject(name);
+                // A placeholder prefab's text names its components, e.g. "MeshFilter MeshRenderer".
+                foreach (var type in Encoding.UTF8.GetString(bytes).Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+                    go.AddComponent(typeof(Object).Assembly.GetType("UnityEngine." + type, true));
                 // A prefab is not part of the scene: only its Instantiate'd copies are.
                 Host.MakeAsset(go);
                 o = go;
