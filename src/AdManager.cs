@@ -144,6 +144,11 @@ public class AdManager : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        FirebaseHelper.RemoteConfigUpdateAction -= RemoteSettingsUpdated;
+    }
+
     public void Update()
     {
         if (Time.time - lastBannerUpdateTime > 1f)

@@ -38,6 +38,11 @@ internal class AdmobAds
         // Load items
         MobileAds.Initialize(APP_ID);
         GameUtils.DelayedActionInvoke(adManager, LoadInterstitial, loadDelay);
+        if (AdManager.DEBUG_ADS_FORCE_SHOW)
+        {
+            // The banner loads now, before the interstitial sets the test ids.
+            this.BANNER_ID = "ca-app-pub-3940256099942544/6300978111";
+        }
         
         LoadBanner();
     }
@@ -96,7 +101,8 @@ internal class AdmobAds
         {
             if ((DateTime.UtcNow - this.loadTime).TotalSeconds < EU_WAIT_SECONDS)
             {
-                // GDPR Wait
+                // GDPR Wait, then try again once the wait is over
+                GameUtils.DelayedActionInvoke(adManager, LoadBanner, EU_WAIT_SECONDS);
                 return;
             }
         }
@@ -135,7 +141,8 @@ internal class AdmobAds
         {
             if ((DateTime.UtcNow - this.loadTime).TotalSeconds < EU_WAIT_SECONDS)
             {
-                // GDPR Wait
+                // GDPR Wait, then try again once the wait is over
+                GameUtils.DelayedActionInvoke(adManager, LoadInterstitial, EU_WAIT_SECONDS);
                 return;
             }
         }

@@ -126,6 +126,8 @@ public class ColorizeSlime : MonoBehaviour {
 
     IEnumerator RunAnimation() {
         float origPhysicsSpeed = slimer.physicsSpeed;
+        float origRelativeMovementConstraint = slimer.relativeMovementConstraint;
+        bool origIsFixedDuringSwipe = slimer.isFixedDuringSwipe;
 
         CanvasGroup cgrounp = GameUtils.FindDeepChild(MainPanel, "StartPanel").GetComponent<CanvasGroup>();
         cgrounp.alpha = 1f;
@@ -245,7 +247,7 @@ public class ColorizeSlime : MonoBehaviour {
                                 // The hue is re-based from the texture's default hue onto the
                                 // paint hue, so texels keep their hue differences. Saturation and
                                 // value are clamped to 0..1.
-                                float newhue = (hsv[0] - slimer.defaultTextureHue + paintHSV[0]) % 1f;
+                                float newhue = Mathf.Repeat(hsv[0] - slimer.defaultTextureHue + paintHSV[0], 1f);
                                 float newsat = Mathf.Clamp01(hsv[1] + paintHSV[1]);
                                 float val = Mathf.Clamp01(hsv[2] + paintHSV[2]);
                                 // Blends the new colour over the current pixel with weight f.
@@ -279,6 +281,9 @@ public class ColorizeSlime : MonoBehaviour {
             slimer.currentTextureHue = slimer.defaultTextureHue;
         }finally {
             slimer.fingerPressStrength = 2.0f;
+            slimer.physicsSpeed = origPhysicsSpeed;
+            slimer.relativeMovementConstraint = origRelativeMovementConstraint;
+            slimer.isFixedDuringSwipe = origIsFixedDuringSwipe;
             
             cgrounp.alpha = 1f;
             cgrounp.interactable = true;

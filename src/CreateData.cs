@@ -129,6 +129,7 @@ public class CreateData : MonoBehaviour {
         foreach(CreateIngredient cing in ingredients) {
             if(allIngredients.ContainsKey(cing.name)) {
                 Debug.LogError("Duplicate Ingredient : " + cing.name);
+                continue;
             }
             allIngredients.Add(cing.name, cing);
         }
@@ -167,9 +168,9 @@ public class CreateData : MonoBehaviour {
             }
 
             // Constant ingredient action
-            if(Application.isPlaying) {
+            if(Application.isPlaying && !cep.ingredientActions.Exists(a => a.ingredient == stirIngredient.ingredient)) {
                 // The Stir action is appended only while playing, which leaves the serialized list
-                // unchanged during edit-mode runs.
+                // unchanged during edit-mode runs, and only once, as ShowStats runs this again.
                 cep.ingredientActions.Add(stirIngredient);
             }
         }

@@ -112,7 +112,7 @@ public class DebugPanel : MonoBehaviour {
         if (DebugInfoPanel.activeSelf) {
             timer += Time.deltaTime;
             // Multiplying by timeScale means a paused game adds 0 to the average.
-            totalFPS += Time.timeScale / Time.deltaTime;
+            totalFPS += Time.deltaTime > 0 ? Time.timeScale / Time.deltaTime : 0;
             frames++;
             if (timer >= INTERVAL) {
                 // This is the mean of the per-frame rates in the window, not frames divided by

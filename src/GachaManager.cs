@@ -229,7 +229,7 @@ public class GachaManager : MonoBehaviour
             PlayerPrefs.Save();
             Slimer.AnalyticsEvent("GachaSchedule", new Dictionary<string, object>
             {
-                { "unlockTime", nextGachaTime.ToString("hh:mm:ss") },
+                { "unlockTime", nextGachaTime.ToString("HH:mm:ss") },
                 { "intervalSeconds", (nextGachaTime - now).TotalSeconds.ToString() },
                 { "freeGachasGiven", freeGachasGiven.ToString() }
             });

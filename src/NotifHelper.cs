@@ -105,7 +105,8 @@ public class NotifHelper : MonoBehaviour
         }
 
         // The tap is handled before the cancel, because CancelNotifications clears the ids that
-        // HandleClickedNotification checks against.
+        // HandleClickedNotification checks against. The ids saved by the last session come first.
+        LoadNotificationsIDs();
         HandleNotifications();
         CancelNotifications();
     }

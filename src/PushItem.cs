@@ -158,6 +158,7 @@ public class PushItem : MonoBehaviour
         {
             if (finishFun != null) finishFun(request);
         }
+        request.Dispose();
     }
 
     // string.GetHashCode changes from one start to the next on .NET; the cache names must not.
@@ -247,24 +248,27 @@ public class PushItem : MonoBehaviour
             }
         }
         //下载资源
-        StartCoroutine(DownLoad(xyxItem.icon, fileType, (UnityWebRequest w) =>
+        // The download may end after another item is picked, so it keeps its own item and type.
+        XYXItem item = xyxItem;
+        XYXFileType type = fileType;
+        StartCoroutine(DownLoad(item.icon, type, (UnityWebRequest w) =>
         {
-            Debug.Log("PushItem OnClick22 : " + xyxItem.icon);
-            if (fileType == XYXFileType.Video)
+            Debug.Log("PushItem OnClick22 : " + item.icon);
+            if (type == XYXFileType.Video)
             {
-                string videoFile = SaveVideoCache(xyxItem.icon, w.downloadHandler.data);
+                string videoFile = SaveVideoCache(item.icon, w.downloadHandler.data);
                 // The video's scale is restored later by the FirstFrameReady event, not here.
                 mediaPlayer.OpenVideoFromFile(MediaPlayer.FileLocation.RelativeToPeristentDataFolder, videoFile, true);
                 isLoaded = true;
             }
-            else if (fileType == XYXFileType.Image)
+            else if (type == XYXFileType.Image)
             {
                 iconRawImage.texture = DownloadHandlerTexture.GetContent(w);
-                SaveImageCache(xyxItem.icon, w.downloadHandler.data);
+                SaveImageCache(item.icon, w.downloadHandler.data);
                 isLoaded = true;
                 if (isVisible) SetVisible(true);
             }
-            XyxManager.Instance.Exposure(xyxItem.adShowUrl, xyxItem.icon);
+            XyxManager.Instance.Exposure(item.adShowUrl, item.icon);
         }));
     }
 

@@ -26,10 +26,11 @@ public class QuestHorizontalList : MonoBehaviour
     public void ShowWithoutScroll()
     {
         // OnEnable resets x to zero during SetActive, so the saved position is put back
-        // afterwards.
-        Vector2 pos = rtList.anchoredPosition;
+        // afterwards. The list is looked up here, as Awake has not run on a list never shown.
+        RectTransform list = transform.GetChild(0).GetComponent<RectTransform>();
+        Vector2 pos = list.anchoredPosition;
         gameObject.SetActive(true);
-        rtList.anchoredPosition = pos;
+        list.anchoredPosition = pos;
     }
 
     public void OnEnable()

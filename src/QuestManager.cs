@@ -191,7 +191,7 @@ public class QuestManager : MonoBehaviour {
     }
 
     public void OnPlayContinue() {
-        MIVEDEX.AdManager.Instance.OpenAd("level_fail");
+        MIVEDEX.AdManager.Instance.OpenAd("level_win");
         CoinCollector.Instance.Hide();
         if (state == State.Summary && rewardAfterSummary) {
             SetState(State.Reward);
@@ -203,7 +203,7 @@ public class QuestManager : MonoBehaviour {
     }
 
     public void OnPlayRetry() {
-        MIVEDEX.AdManager.Instance.OpenAd("level_win");
+        MIVEDEX.AdManager.Instance.OpenAd("level_fail");
         StartLevel(QuestStartSource.Retry, false);
     }
 

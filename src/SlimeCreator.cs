@@ -1418,7 +1418,7 @@ public class SlimeCreator : MonoBehaviour {
 					Debug.Log(">>>>>>> child H before: " + childHSV[0] + ", S: " + childHSV[1] + ", V: " + childHSV[2]);
 					// Hues are shifted relative to the first material. Example: first hue 0.1,
 					// this hue 0.3, main 0.6 gives 0.8.
-					childHSV[0] = ((childHSV[0] - mainHue) + mainHSV[0]) % 1;
+					childHSV[0] = Mathf.Repeat((childHSV[0] - mainHue) + mainHSV[0], 1f);
 					// A main saturation or value of 0.5 leaves the child's unchanged, 1 adds 1 and
 					// 0 subtracts 1, clamped to 0–1.
 					childHSV[1] = Mathf.Clamp01(childHSV[1] + mainHSV[1] * 2 - 1);

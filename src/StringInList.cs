@@ -30,8 +30,8 @@ public class StringInList : PropertyAttribute
                 Debug.LogError("NO SUCH METHOD " + methodName + " FOR " + type);
             }
         }
-        catch (Exception) {
-
+        catch (Exception e) {
+            Debug.LogError("CAN'T CALL " + methodName + " FOR " + type + ": " + e.Message);
         }
 
 

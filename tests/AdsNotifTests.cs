@@ -200,7 +200,11 @@ public class AdsNotifTests : EngineTest
         GameUtils.SetPrefsDate("EnergyTime", DateTime.UtcNow);
         // The second free pack is due an hour after the start.
         PlayerPrefs.SetInt("freeGachasGiven", 1);
+        // One left scheduled by the last session: a cold start cancels it.
+        AGNotificationManager.Notify(301440, new Notification.Builder("SCCP", null).Build(), DateTime.Now.AddHours(1));
+        PlayerPrefs.SetString("NotificationIDs", "301440");
         Boot();
+        Assert.Empty(AGNotificationManager.Notifications);
         DateTime unlock = GachaManager.Instance.nextGachaTime;
         Run("pause");
         var ids = AGNotificationManager.Notifications.Select(n => n.Id).ToList();

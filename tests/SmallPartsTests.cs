@@ -209,6 +209,15 @@ public class SmallPartsTests : EngineTest
         qhl.gameObject.SetActive(false);
         qhl.gameObject.SetActive(true);
         Assert.Equal(0f, list.anchoredPosition.x);
+
+        // A list that was never active yet.
+        var never = new GameObject("NeverShown", typeof(RectTransform));
+        never.SetActive(false);
+        var neverList = new GameObject("List", typeof(RectTransform), typeof(HorizontalLayoutGroup));
+        neverList.transform.SetParent(never.transform);
+        ((RectTransform)neverList.transform).anchoredPosition = new Vector2(-50, 0);
+        never.AddComponent<QuestHorizontalList>().ShowWithoutScroll();
+        Assert.Equal((true, -50f), (never.activeSelf, ((RectTransform)neverList.transform).anchoredPosition.x));
     }
 
     [Fact]
@@ -257,6 +266,7 @@ public class SmallPartsTests : EngineTest
         http.Prefixes.Add("http://127.0.0.1:" + port + "/");
         http.Start();
         byte[] png = File.ReadAllBytes(Path.Combine(Root, "Assets/Resources/out_ui_kuang.png"));
+        var videoGate = new ManualResetEventSlim(true);
         new Thread(() =>
         {
             try
@@ -265,6 +275,7 @@ public class SmallPartsTests : EngineTest
                 {
                     HttpListenerContext c = http.GetContext();
                     lock (hits) hits.Add(c.Request.Url.AbsolutePath);
+                    if (c.Request.Url.AbsolutePath.EndsWith("mp4")) videoGate.Wait();
                     byte[] body = c.Request.Url.AbsolutePath.EndsWith("png") ? png : new byte[] { 1, 2, 3 };
                     c.Response.OutputStream.Write(body, 0, body.Length);
                     c.Response.Close();
@@ -296,9 +307,22 @@ public class SmallPartsTests : EngineTest
             Assert.Single(log, l => l.StartsWith("Log: Xyx click"));
             Assert.Single(Directory.GetFiles(Path.Combine(SaveDir, "ImageCache")));
             lock (hits) Assert.Equal(new[] { "/a.png", "/b.mp4" }, hits);
+
+            // A video download that ends after the tile moved on to the cached image is kept as
+            // that video's own cache, and the image's cache stays as it was.
+            videoGate.Reset();
+            File.Delete(Directory.GetFiles(Path.Combine(SaveDir, "VideoCache")).Single());
+            Run("call PushItem.OnClick", "call PushItem.OnClick");
+            shown();
+            videoGate.Set();
+            for (int i = 0; i < 300 && Directory.GetFiles(Path.Combine(SaveDir, "VideoCache")).Length == 0; i++) { Host.Frame(); Thread.Sleep(5); }
+            Assert.Single(Directory.GetFiles(Path.Combine(SaveDir, "VideoCache")));
+            Assert.Equal(png, File.ReadAllBytes(Directory.GetFiles(Path.Combine(SaveDir, "ImageCache")).Single()));
+            Assert.True(Find("PushIcon").activeSelf);
         }
         finally
         {
+            videoGate.Set();
             http.Close();
         }
     }
