@@ -442,8 +442,8 @@ public class QuestManager : MonoBehaviour {
             p = (Time.time - tipShowTime) / TIP_SHOW_DURATION;
             cg.alpha = Mathf.Lerp(0f, 1f, p);
             // The scale only starts growing after half of the fade. Lerp clamps, so p*2-1 below 0
-            // stays at SLIDER_DELAY (0.8).
-            innerPanel.localScale = Vector3.one * Mathf.Lerp(SLIDER_DELAY, 1, p * 2 - 1);
+            // stays at 0.8.
+            innerPanel.localScale = Vector3.one * Mathf.Lerp(0.8f, 1, p * 2 - 1);
             yield return null;
             if (p >= 1) { yield break; }
         }
@@ -736,7 +736,7 @@ public class QuestManager : MonoBehaviour {
         float ps = slimer.physicsSpeed;
         float rl = slimer.refractionLevel;
         float aup = slimer.audioSlimeMove.pitch;
-        float startPitch = slimer.audioSlimeMove.pitch * SLIDER_DELAY;
+        float startPitch = slimer.audioSlimeMove.pitch * 0.8f;
         float tf = slimer.tightnessFactor;
         float nv = mat.GetFloat("_BumpScale");
         Vector3 pos = Vector3.zero;
@@ -937,7 +937,7 @@ public class QuestManager : MonoBehaviour {
             slimer.isFixedDuringSwipe = false;
             slimer.physicsSpeed = Mathf.Max(ps, 0.38f);
 
-            const float MAX_ALPHA = SPLASH_FADE_OUT_TIME;
+            const float MAX_ALPHA = 0.6f;
             Material colormat = Instantiate(Resources.Load<Material>("Materials/Spot"));
             var colorHSV = GameUtils.GetColorHSV(newColor);
             // Saturation is boosted by 1.7x and value is remapped as (v-0.2)*2, so v=0.7 gives
@@ -1003,8 +1003,7 @@ public class QuestManager : MonoBehaviour {
                 if (GameUtils.isEditorLeftShift) {
                     d += 5f;
                 }
-                // MAX_ALPHA is reused here as the final texture scale of 0.6, not as an alpha.
-                float mainScale = Mathf.Lerp(4f, MAX_ALPHA, GameUtils.EaseSigmoid(d / PART_DURATION, 3f, -1));
+                float mainScale = Mathf.Lerp(4f, 0.6f, GameUtils.EaseSigmoid(d / PART_DURATION, 3f, -1));
                 colormat.mainTextureScale = new Vector2(mainScale, mainScale);
                 float mainOffset = (1f - mainScale) * 0.5f;
                 colormat.mainTextureOffset = new Vector2(mainOffset, mainOffset);
@@ -1313,7 +1312,7 @@ public class QuestManager : MonoBehaviour {
 
         // The pitch change multiplies the current value and this method never restores it, so each
         // child stir compounds it on the audio sources.
-        float startpitch = UnityEngine.Random.Range(SLIDER_DELAY, 1.2f);
+        float startpitch = UnityEngine.Random.Range(0.8f, 1.2f);
         slimer.audioSlimeMove.pitch *= startpitch;
         slimer.audioSlimeStart.pitch *= startpitch;
         slimer.audioSlimeStop.pitch *= startpitch;
@@ -1374,7 +1373,7 @@ public class QuestManager : MonoBehaviour {
                     if (!slimer.audioDrip.isPlaying && Time.time - t > 1.2f) {
                         var pos = childslime.go.transform.position;
                         GameUtils.SetWorldPosVals(slimer.audioDrip.transform, pos.x, pos.y);
-                        slimer.audioDrip.pitch = UnityEngine.Random.Range(SLIDER_DELAY, 1.2f);
+                        slimer.audioDrip.pitch = UnityEngine.Random.Range(0.8f, 1.2f);
                         slimer.audioDrip.Play();
                         t = Time.time;
                     }
@@ -1384,7 +1383,7 @@ public class QuestManager : MonoBehaviour {
                 if (slimer.CurChildren == null || slimer.ChildObjectCount == 0) {
                     FingerPanel.Instance.StirSample(3f);
                 } else {
-                    StirSlider.Set((float)slimer.CurChildren.Count / (float)slimer.ChildObjectCount, true);
+                    StirSlider.Set((float)slimer.CurChildren.Count / slimer.ChildObjectCount, true);
                 }
                 if (!GameUtils.isEditorLeftShift && IsActive) yield return null;
             }
@@ -1825,7 +1824,7 @@ public class QuestManager : MonoBehaviour {
 
     protected void SetMusicSwitch() {
         int b = PlayerPrefs.GetInt(QUEST_MUSIC_KEY, 1);
-        MusicOffButton.SetActive((b == 1) ? false : true);
+        MusicOffButton.SetActive(b != 1);
         MusicOnButton.SetActive(b == 1);
     }
 

@@ -362,7 +362,7 @@ public class SlimeCreator : MonoBehaviour {
 
 		//activate ui
 		this.slimer.DisableMainUI();
-		Economics.Instance.InfoPanelShow((int)Economics.EconomicsMode >= (int)Economics.Mode.Gacha, false, false, true);
+		Economics.Instance.InfoPanelShow(Economics.EconomicsMode >= Economics.Mode.Gacha, false, false, true);
 
 		this.SetState(State.ProtoSelect);
 		this.slimer.displayLabel = string.Empty; Debug.Log("displayLabel");
@@ -516,7 +516,7 @@ public class SlimeCreator : MonoBehaviour {
 		float orgFingerPressStrength = slimer.fingerPressStrength;
 		float orgRefractionLevel = slimer.refractionLevel;
 		float orgPitch = slimer.audioSlimeMove.pitch;
-		float begPitch = slimer.audioSlimeMove.pitch * SLIDER_DELAY;
+		float begPitch = slimer.audioSlimeMove.pitch * 0.8f;
 		float orgTightnessFactor = slimer.tightnessFactor;
 		float orgVelocityDecay = slimer.velocityDecay;
 		Color orgAmbientLight = slimer.ambientLightColor;
@@ -1273,7 +1273,7 @@ public class SlimeCreator : MonoBehaviour {
 				if(tran.childCount > 0) {
 					// Preview scale is lerp(0.375, 1, (childScale − 0.8)/5). childScale 0.8 gives
 					// 0.375, 3.3 gives 0.6875, and 5.8 or more gives 1.
-					tran.localScale = Vector3.one * Mathf.Lerp(0.375f, 1f, (slimer.CurDeco.childScale - SLIDER_DELAY) / 5);
+					tran.localScale = Vector3.one * Mathf.Lerp(0.375f, 1f, (slimer.CurDeco.childScale - 0.8f) / 5);
 				}
 				RawImage raw = tran.GetComponent<RawImage>();
 				raw.texture = defaultTex;
@@ -1393,7 +1393,7 @@ public class SlimeCreator : MonoBehaviour {
 			FingerPanel.Instance.StirSample(3);
 		}
 
-		float rndVal = UnityEngine.Random.Range(SLIDER_DELAY, 1.2f);
+		float rndVal = UnityEngine.Random.Range(0.8f, 1.2f);
 		slimer.audioSlimeMove.pitch *= rndVal;
 		slimer.audioSlimeStart.pitch *= rndVal;
 		slimer.audioSlimeStop.pitch *= rndVal;
@@ -1474,7 +1474,7 @@ public class SlimeCreator : MonoBehaviour {
 					if(!slimer.audioDrip.isPlaying && Time.time - lastAudioTime > 1.2f) {
 						Vector3 pos = curChild.go.transform.position;
 						GameUtils.SetWorldPosVals(slimer.audioDrip.transform, pos.x, pos.y, null);
-						slimer.audioDrip.pitch = UnityEngine.Random.Range(SLIDER_DELAY, 1.2f);
+						slimer.audioDrip.pitch = UnityEngine.Random.Range(0.8f, 1.2f);
 						slimer.audioDrip.Play();
 						lastAudioTime = Time.time;
 					}
@@ -1745,7 +1745,7 @@ public class SlimeCreator : MonoBehaviour {
 			if(lockedObj != null) {
 				// In this economics mode quest-locked buttons stay hidden until two creations have
 				// been completed, counted by CreateDone events.
-				if((int) Economics.EconomicsMode <= 0) {
+				if(Economics.EconomicsMode <= Economics.Mode.Free) {
 					lockedObj.SetActive(btn.createElement.IsLockedByQuest);
 					btn.gameObject.SetActive(!btn.createElement.IsLockedByQuest || GetCompletedCreationCount() >= 2);
 				} else {

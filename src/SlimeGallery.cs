@@ -522,7 +522,7 @@ public class SlimeGallery : MonoBehaviour {
 
             GameUtils.FindDeepChild (SlimeLockedPanel, "PriceText").GetComponent<Text>().text = Economics.FormatCredit (slime.Cost);
             // Shows how far the current credits cover the price, capped at a full bar.
-            GameUtils.FindDeepChild (SlimeLockedPanel, "CreditSlider").GetComponent<Slider>().value = Mathf.Clamp01( (float)economics.Credits / (float)slime.Cost );
+            GameUtils.FindDeepChild (SlimeLockedPanel, "CreditSlider").GetComponent<Slider>().value = Mathf.Clamp01( (float)economics.Credits / slime.Cost );
 
             SlimeLockedPanel.SetActive(true);
             GameUtils.FindDeepChild(SlimeLockedPanel, "CanisterHolder").GetComponent<CanisterHolder>().Set(slime);
